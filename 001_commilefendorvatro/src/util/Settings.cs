@@ -1,4 +1,4 @@
-using Microsoft.DirectX.DirectSound;
+﻿using Microsoft.DirectX.DirectSound;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -47,8 +47,7 @@ namespace com.milefen.dorvatro.util
         {
             int pid = Process.GetCurrentProcess().Id;
             LogUtil.Info("=============启动录音进程============= 当前进程: pid=" + pid);
-            string processPath = Process.GetCurrentProcess().MainModule.FileName;
-            mRootPath = new FileInfo(processPath).Directory.ToString();
+            mRootPath = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
             configPath = this.mRootPath + "\\config.json";
             ReadConfig();
         }
