@@ -48,7 +48,7 @@ namespace com.milefen.dorvatro.record
                     mMultiRecord = new MultieRecordCreatorNewV2(mSettings);
                     break;
                 case "yuanpan2to2"://启天科技
-                    mMultiRecord = new SxArrayDevAI(mSettings);
+                    mMultiRecord = new SxArrayDevAI2to1(mSettings);
                     break;
                 case "yuanpan":
                     switch (mSettings.mConfig.cur_device.record_type)
@@ -60,12 +60,12 @@ namespace com.milefen.dorvatro.record
                                     mMultiRecord = new MultieRecordNAudio(mSettings);
                                     break;
                                 case 2:
-                                    mMultiRecord = new SxArrayDevAIForAB(mSettings);
+                                    mMultiRecord = new SxArrayDevAI2to1(mSettings);
                                     break;
                             }
                             break;
                         case "multi_with_status":
-                            mMultiRecord = new SxArrayDevAIFor8(mSettings);
+                            mMultiRecord = new SxArrayDevAI2to1(mSettings, mSettings.mConfig.cur_device.channel_number);
                             break;
                     }
                     break;

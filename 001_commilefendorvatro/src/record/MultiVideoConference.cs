@@ -1,5 +1,4 @@
 using com.milefen.dorvatro.util;
-using com.milefen.dorvatro.websocket.message;
 using System;
 using System.Collections.Concurrent;
 namespace com.milefen.dorvatro.record

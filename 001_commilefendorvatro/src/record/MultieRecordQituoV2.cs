@@ -63,13 +63,13 @@ namespace com.milefen.dorvatro.record
         /// <returns></returns>
         protected override int DoStop()
         {
-            if (mServerSock == null)
+            if (mClientSock == null)
                 return 0;
             byte[] buff = Encoding.Default.GetBytes(STOP_CMD);
             try
             {
-                if(mServerSock.Connected)
-                    mServerSock.Send(buff);
+                if(mClientSock.Connected)
+                    mClientSock.Send(buff);
             }
             catch (Exception ex)
             {

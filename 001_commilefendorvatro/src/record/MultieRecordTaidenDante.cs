@@ -1,6 +1,5 @@
 using com.milefen.dorvatro.@record.util;
 using com.milefen.dorvatro.util;
-using com.milefen.dorvatro.websocket.message;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,8 +19,8 @@ namespace com.milefen.dorvatro.record
         public event EventHandler<AudioEventArgs> AudioBuffReceived;
         private int[] mMicids;
         /// <summary>
-        /// Filled from com_port when that parses as an integer; the senders and receivers below
-        /// still use port 8300.
+        /// Filled from com_port when that parses as an integer; the receivers below listen on it for
+        /// the replies, the senders query port 8300 of each host.
         /// </summary>
         private int mListenPort = 8300;
         private UdpSender[] udpSenders;
@@ -56,7 +55,7 @@ namespace com.milefen.dorvatro.record
                 // One sender and one receiver per comma-separated host; only the last receiver
                 // stays referenced by mUdpReceiver.
                 udpSenders[i] = new UdpSender(hostIps[i], 8300);
-                mUdpReceiver = new UdpReceiver(hostIps[i], 8300, 0);
+                mUdpReceiver = new UdpReceiver(hostIps[i], 8300, mListenPort);
                 mUdpReceiver.ListenCallback += TaidenDanteRecord_ReceiverCallBack;
                 mUdpReceiver.start();
             }

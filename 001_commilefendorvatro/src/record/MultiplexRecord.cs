@@ -6,8 +6,6 @@ using System.Text;
 using NAudio.Wave;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using com.milefen.dorvatro.websocket;
-using com.milefen.dorvatro.websocket.message;
 
 namespace com.milefen.dorvatro.record
 {

@@ -78,9 +78,9 @@ namespace com.milefen.dorvatro.record
         private RecvAudioCB memPrivateRecvDataCB;
         int recvCount = 0;
         private static int samplesPerChn = 256;
-        private static int channelCount = 2;
+        private int channelCount = 2;
         private static int maxCountOfPackage = 2;
-        short[] shortAudioData = new short[maxCountOfPackage * channelCount * samplesPerChn];
+        short[] shortAudioData;
 
         private AudioEventArgs[] mAudioEvents;
         private Settings mSettings;
@@ -91,13 +91,18 @@ namespace com.milefen.dorvatro.record
 
         public delegate void RecvAudioCB(IntPtr buf, int len);
 
-        byte[][] mMixInBuffer = new byte[channelCount][] ; //混音时候的内存数组，数组第一个值放声道左，第二个放声道右
-        int[] mMixInBufferFillStatus = new int[channelCount] ; //数组第0个位置放声道左，数组第1个位置放声道右
+        byte[][] mMixInBuffer; //混音时候的内存数组，数组第一个值放声道左，第二个放声道右
+        int[] mMixInBufferFillStatus; //数组第0个位置放声道左，数组第1个位置放声道右
 
-        public SxArrayDevAI2to1(Settings ms)
+        /// <param name="chCount">interleaved channels the device delivers: 2, or channel_number for the 8-mic array</param>
+        public SxArrayDevAI2to1(Settings ms, int chCount = 2)
         {
             // 数据初始化
             mSettings = ms;
+            channelCount = chCount;
+            shortAudioData = new short[maxCountOfPackage * channelCount * samplesPerChn];
+            mMixInBuffer = new byte[channelCount][];
+            mMixInBufferFillStatus = new int[channelCount];
             // 准备通知数组
             mAudioEvents = new AudioEventArgs[mSettings.mConfig.cur_device.channel_number];
             for (int i = 0; i < mAudioEvents.Length; i++)
@@ -126,12 +131,13 @@ namespace com.milefen.dorvatro.record
                 /*
                  * 截取读音数据
                  */
+                int pkgLen = samplesPerChn * channelCount;
                 if (len == 2048)
                 {
-                    len = 512;
+                    len = pkgLen;
 
                 }
-                if(len != 512)
+                if(len != pkgLen)
                 {
                     LogUtil.Debug("RecvAudio  RecvAudio error size " + len);
                     return;
@@ -139,14 +145,14 @@ namespace com.milefen.dorvatro.record
                 try
                 {
 
-                    Marshal.Copy(buf, shortAudioData, recvCount * 512, 512);
+                    Marshal.Copy(buf, shortAudioData, recvCount * pkgLen, pkgLen);
                     recvCount++;
                     if (recvCount == maxCountOfPackage)
                     {
-                        short[] shortdata = new short[maxCountOfPackage * 512];
+                        short[] shortdata = new short[maxCountOfPackage * pkgLen];
                         shortAudioData.CopyTo(shortdata, 0);
 
-                        len = maxCountOfPackage * 512 / channelCount;
+                        len = maxCountOfPackage * pkgLen / channelCount;
                         int channelNumTotal = channelCount;
                         int channelid = 0;
                         for (int i = channelid; i < channelCount; i++, channelid++)

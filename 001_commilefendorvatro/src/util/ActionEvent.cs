@@ -14,5 +14,7 @@ namespace com.milefen.dorvatro.util
         public string param;
         public string clientTag;
         public string audioTag;
+        public string saveParam;
+        public int isSendAudio;
     }
 }

@@ -14,5 +14,9 @@ namespace com.milefen.dorvatro.util
         /// 连接录音端的ws则不需要传content，关闭录音端的ws则传"close"
         /// </summary>
         public string content;
+
+        public int index;
+
+        public string lang;
     }
 }

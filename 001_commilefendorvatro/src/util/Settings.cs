@@ -21,6 +21,8 @@ namespace com.milefen.dorvatro.util
         public int isSave;              //是否保存音频
         public int isAppend;            //是否追加音频
         public int saveMaxDuration;     //保存音频的最长时间
+        public string serverHost;       //授权服务地址（录音服务）
+        public bool isAuth;             //是否已授权（录音服务）
         #endregion
 
         private const string CFG_JSON_FILE = "config.json";
@@ -213,6 +215,7 @@ namespace com.milefen.dorvatro.util
         public void SetCurDevice(DeviceConfig device)
         {
             this.mConfig.cur_device = device;
+            this.mDeviceId = device.device_id;
             for (int i = 0; i < this.mConfig.all_devices.Count; i++)
             {
                 if (this.mConfig.all_devices[i].device_id == device.device_id)

@@ -295,12 +295,6 @@ namespace com.milefen.dorvatro.service
         /// folder from the file name.
         /// </summary>
         private string SUB_PROC = "/dorvatro_audio_record.exe";
-        /// <summary>
-        /// Used for both the kill loop and the watchdog lookup. It has no index suffix, so with a
-        /// designated index the watchdog searches for a different name than the file that was
-        /// started.
-        /// </summary>
-        private string SUB_PROC_NAME = "dorvatro_audio_record";
 
         public RecordProcController(Settings settings)
         {
@@ -337,17 +331,11 @@ namespace com.milefen.dorvatro.service
                 // configured one, e.g. port 9000 sends to 9001 - 1 = 8999. It gets this message
                 // before any kill is attempted.
                 sendToUdp("127.0.0.1", mSettings.mConfig.port - 1, action.toJSONString());
-                foreach (Process p in System.Diagnostics.Process.GetProcesses())
+                // Ends the process this controller started (mSubProc), whatever its file name
+                // (a designated index starts a numbered copy) and however the runtime names it.
+                if (mSubProc != null && !mSubProc.HasExited)
                 {
-                    // Matches when the process name is contained in SUB_PROC_NAME, not only when
-                    // the two are equal. Any shorter name that is a substring also matches and is
-                    // killed.
-                    if (SUB_PROC_NAME.Contains(p.ProcessName))
-                    {
-                        // An exception from any one process ends the loop, and the remaining
-                        // matches are left running. The flag below is still cleared.
-                        p.Kill();
-                    }
+                    mSubProc.Kill();
                 }
             }
             catch (Exception e)
@@ -366,8 +354,8 @@ namespace com.milefen.dorvatro.service
         }
 
         /// <summary>
-        /// Watchdog tick. It does nothing after stop, and only relaunches when no process with the
-        /// capture name exists.
+        /// Watchdog tick. It does nothing after stop, and only relaunches when the process this
+        /// controller started has exited.
         /// </summary>
         public void onTimedEvent()
         {
@@ -375,8 +363,7 @@ namespace com.milefen.dorvatro.service
             {
                 return;
             }
-            Process[] process = System.Diagnostics.Process.GetProcessesByName(SUB_PROC_NAME);
-            if (process.Length == 0)
+            if (mSubProc == null || mSubProc.HasExited)
             {
                 // The relaunch reuses the same settings and arguments as the original start.
                 doStart();

@@ -252,7 +252,7 @@ namespace com.milefen.dorvatro.service
                             IAsyncResult ar = ad.BeginInvoke("manual", null, null);
                             while (true)
                             {
-                                if (mStatus == "started" || mStatus == "recording")
+                                if (mStatus == "started" || mStatus == "recording" || mStatus == "start_fail")
                                 {
                                     break;
                                 }
@@ -1034,7 +1034,7 @@ namespace com.milefen.dorvatro.service
             
              String url = String.Format(  auth_api_url_fornat,serverHost, time_string, signature);
             LogUtil.Info("授权认证...");
-            String responseContent = HttpHepler.Get( url );
+            String responseContent = Common.CommonUtil.HttpHelper.ExecuteGetRequest(url, null);
             LogUtil.Info("授权认证,接口返回值：" + responseContent);
             ResponseResult responseResult = JSONObject.Deserialize<ResponseResult>(responseContent);
             if (responseResult == null)

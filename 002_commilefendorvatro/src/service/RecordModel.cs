@@ -24,7 +24,7 @@ namespace com.milefen.dorvatro.service
     /// <summary>
     /// Codes share the 30000 range; 30000 is the general recording failure.
     /// </summary>
-    public class ErrorCode
+    public class RecordErrorCode
     {
         //开始录音异常
         public const int ERROR_START = 30001;

@@ -14,7 +14,7 @@ namespace com.milefen.dorvatro.util
     {
         public static T LoadAsXml()
         {
-            String path = AppDomain.CurrentDomain.BaseDirectory + typeof(T).Name + ".xml";
+            String path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, typeof(T).Name + ".xml");
             return LoadAsXml(path);
         }
 
@@ -44,7 +44,7 @@ namespace com.milefen.dorvatro.util
         // Serializes the instance into a new XML file
         public void SaveAsXml()
         {
-            String path = AppDomain.CurrentDomain.BaseDirectory + typeof(T).Name + ".xml";
+            String path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, typeof(T).Name + ".xml");
             SaveAsXml(path);
         }
 

@@ -12,7 +12,6 @@ namespace com.milefen.dorvatro.record.util.wct
     {
         ConcurrentQueue<AudioEventArgs>[] mAudioEventQueues;
         int[] DataCounts;
-        AudioEventArgs[] mAudioEvents;
         int SEND_FRAME_SIZE = 1280;
 
         byte[][] Buffers = null;
@@ -21,14 +20,12 @@ namespace com.milefen.dorvatro.record.util.wct
         {
             mChannelNum = channelNum;
             mAudioEventQueues = new ConcurrentQueue<AudioEventArgs>[mChannelNum];
-            mAudioEvents = new AudioEventArgs[mChannelNum];
 
             Buffers = new byte[mChannelNum][];
             DataCounts = new int[mChannelNum];
             for (var i = 0; i < mChannelNum; i++)
             {
                 mAudioEventQueues[i] = new ConcurrentQueue<AudioEventArgs>();
-                mAudioEvents[i] = new AudioEventArgs(new byte[SEND_FRAME_SIZE],i, i + 1);
                 // Starts each channel with an empty array so the spare-space check below works
                 // before any data arrives.
                 Buffers[i] = new byte[0];//这里没加，会报空引用错误，获取不了遗留数量
@@ -68,11 +65,10 @@ namespace com.milefen.dorvatro.record.util.wct
                 {
                     for (int i = 0; i < nReadTimes; i++)
                     {
-                        // Every frame is copied into the same per-channel args object, so the
-                        // queue holds several references to one array that ends up with the last
-                        // frame's bytes.
-                        Array.Copy(Buffers[channelid], i * SEND_FRAME_SIZE, mAudioEvents[channelid].mData, 0, SEND_FRAME_SIZE);
-                        Enqueue(channelid, mAudioEvents[channelid]);
+                        // Each queued frame gets its own args object and array.
+                        var audioEvent = new AudioEventArgs(new byte[SEND_FRAME_SIZE], channelid, channelid + 1);
+                        Array.Copy(Buffers[channelid], i * SEND_FRAME_SIZE, audioEvent.mData, 0, SEND_FRAME_SIZE);
+                        Enqueue(channelid, audioEvent);
                     }
                     // Uses the buffer length, not DataCounts. The two are equal only when the
                     // buffer was just grown to fit exactly.
