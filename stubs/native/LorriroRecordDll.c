@@ -49,7 +49,8 @@ static void *rec_thread(void *arg)
         next_tick(&t, 40000000L);
         if (!r->running)
             break;
-        pcm_read(&src, mono, frames);
+        if (!pcm_read(&src, mono, frames))
+            continue;
         for (i = 0; i < frames; i++)
             st[2 * i] = st[2 * i + 1] = mono[i];
         r->cb(0, r->id, st, frames * 4);
@@ -127,7 +128,8 @@ static void *multi_thread(void *arg)
         next_tick(&t, 40000000L);
         if (!g_mrun)
             break;
-        pcm_read(&src, block, 640);
+        if (!pcm_read(&src, block, 640))
+            continue;
         for (ch = 0; ch < g_mnum && g_mrun; ch++)
             g_mcb(0, block, sizeof block, ch);
     }

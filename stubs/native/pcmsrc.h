@@ -1,6 +1,7 @@
 /* Shared by the audio-source stand-ins in stubs/native: 16-bit mono PCM (little endian) read in a loop
  * from the file named by the environment variable DORVATRO_PCM_FILE (read when a capture starts;
- * a WAV file's 44-byte header is skipped), else a 440 Hz tone; and the timing/thread helpers. */
+ * a WAV file's 44-byte header is skipped), else a 440 Hz tone; with DORVATRO_PCM_ONCE=1 the file is played
+ * once and the source then delivers nothing (a device that stops sending); and the timing/thread helpers. */
 #include <math.h>
 #include <pthread.h>
 #include <stdio.h>
@@ -12,7 +13,7 @@ typedef struct {
     short *data;
     long len, pos;
     double phase;
-    int rate;
+    int rate, once, ended;
 } pcm_src;
 
 static void pcm_open(pcm_src *s, int rate)
@@ -23,6 +24,7 @@ static void pcm_open(pcm_src *s, int rate)
 
     memset(s, 0, sizeof *s);
     s->rate = rate > 0 ? rate : 16000;
+    s->once = getenv("DORVATRO_PCM_ONCE") != NULL;
     if (!f)
         return;
     fseek(f, 0, SEEK_END);
@@ -37,19 +39,24 @@ static void pcm_open(pcm_src *s, int rate)
     }
 }
 
-/* n mono samples: the file's next samples (looping), or the tone when there is no file. */
-static void pcm_read(pcm_src *s, short *out, int n)
+/* n mono samples: the file's next samples (looping), or the tone when there is no file.
+ * Returns 0 once a file played once has ended. */
+static int pcm_read(pcm_src *s, short *out, int n)
 {
     int i;
+    if (s->ended)
+        return 0;
     for (i = 0; i < n; i++) {
         if (s->len > 0) {
             out[i] = s->data[s->pos];
             s->pos = (s->pos + 1) % s->len;
+            s->ended |= s->once && s->pos == 0;
         } else {
             out[i] = (short)(8000 * sin(s->phase));
             s->phase = fmod(s->phase + 2 * M_PI * 440 / s->rate, 2 * M_PI);
         }
     }
+    return n;
 }
 
 static void pcm_close(pcm_src *s)
