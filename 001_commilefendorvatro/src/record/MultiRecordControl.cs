@@ -341,7 +341,7 @@ namespace com.milefen.dorvatro.record
         /// </summary>
         private void mix(AudioEventArgs e, int channelId)
         {
-            mMixInBuffer[e.mChannelId] = e.mData;
+            mMixInBuffer[e.mChannelId] = (byte[])e.mData.Clone();//producers reuse their buffers: keep a copy
             bool isAllChannelReady = true;
             for (int i = 0; i < mMixInBuffer.Length; i++)
             {

@@ -83,7 +83,7 @@ namespace com.milefen.dorvatro.record
             try
             {
                 socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                mGainPort = Convert.ToInt16(mMilefenCfg.udpListenPort);
+                mGainPort = Convert.ToInt32(mMilefenCfg.udpListenPort);
                 IPEndPoint endpoint = new IPEndPoint(IPAddress.Any, mGainPort);
                 socket.Bind(endpoint);
                 LogUtil.Info("start gain listen on " + mGainPort);

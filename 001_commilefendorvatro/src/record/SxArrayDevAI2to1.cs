@@ -91,9 +91,6 @@ namespace com.milefen.dorvatro.record
 
         public delegate void RecvAudioCB(IntPtr buf, int len);
 
-        byte[][] mMixInBuffer; //混音时候的内存数组，数组第一个值放声道左，第二个放声道右
-        int[] mMixInBufferFillStatus; //数组第0个位置放声道左，数组第1个位置放声道右
-
         /// <param name="chCount">interleaved channels the device delivers: 2, or channel_number for the 8-mic array</param>
         public SxArrayDevAI2to1(Settings ms, int chCount = 2)
         {
@@ -101,8 +98,6 @@ namespace com.milefen.dorvatro.record
             mSettings = ms;
             channelCount = chCount;
             shortAudioData = new short[maxCountOfPackage * channelCount * samplesPerChn];
-            mMixInBuffer = new byte[channelCount][];
-            mMixInBufferFillStatus = new int[channelCount];
             // 准备通知数组
             mAudioEvents = new AudioEventArgs[mSettings.mConfig.cur_device.channel_number];
             for (int i = 0; i < mAudioEvents.Length; i++)
@@ -199,26 +194,6 @@ namespace com.milefen.dorvatro.record
                     if (this.AudioBuffReceived != null)
                     {
                         this.AudioBuffReceived(this, mAudioEvents[channelid]);
-                    }
-
-                    if (mSettings.mConfig.cur_device.channel_number > 1)
-                    {
-                        if (mMixInBuffer[channelid] == null)
-                            mMixInBuffer[channelid] = new byte[SEND_FRAME_SIZE];
-                        mAudioEvents[channelid].mData.CopyTo(mMixInBuffer[channelid], 0);
-                        mMixInBufferFillStatus[channelid] = 1;
-                        if (mMixInBufferFillStatus.All(d => d == 1))
-                        {
-                            byte[] mixData = MixerUtil.mixPcmData(mMixInBuffer);
-                            if (this.AudioBuffReceived != null)
-                            {
-                                this.AudioBuffReceived(this, new AudioEventArgs(mixData, mSettings.mConfig.cur_device.channel_number, 0));
-                            }
-                            for (int i = 0; i < mMixInBufferFillStatus.Length; i++)
-                            {
-                                mMixInBufferFillStatus[i] = 0;
-                            }
-                        }
                     }
 
                     int remain = Len - left;
