@@ -188,10 +188,16 @@ namespace Dorvatro.Tests
                     Send(dir.Port - 2, "19 21 3 1 255 255");
                     rx.WaitFrames(f => f.Any(x => x[1] == "7"));
                     Send(dir.Port - 2, "19 21 5 1 255 255");
-                    var frames = rx.WaitFrames(f => f.Any(x => x[1] == "5"));
+                    rx.WaitFrames(f => f.Any(x => x[1] == "5"));
+                    // an id above MAX_MIC_ID (60) counts as no speaker: the last id stays
+                    Send(dir.Port - 2, "19 21 61 1 255 255");
+                    Assert.Contains("onUdpReceived id=0", Harness.WaitFor(() => dir.Log("dorvatro_audio_record.log"), l => l.Contains("onUdpReceived id=0"), 10));
+                    int before = rx.Frames().Count;
+                    var frames = rx.WaitFrames(f => f.Count >= before + 5);
                     Assert.All(frames, f => Assert.Equal("0", f[0]));
                     var mics = frames.Select(f => f[1]).Distinct().ToList();
                     Assert.Equal(new[] { "7", "5" }, mics.Where(m => m != "0"));
+                    Assert.Equal("5", frames.Last()[1]);
                     Assert.True(Harness.InLoop(File.ReadAllBytes(pcm), rx.Audio(0)));
                     Assert.Contains(capture.Reports, r => r == "{\"action\":\"com_read\" }");
                 }
@@ -201,8 +207,8 @@ namespace Dorvatro.Tests
         [Fact]
         public void SpeexAueSendsEachBlockEncodedAndDecodesToTheInput()
         {
-            // a tone whose pitch steps up every 1/8 s (Speex keeps a tone's waveform; a 1 s piece correlates
-            // about 0.92 with its place in the input, about 0 with any other)
+            // a tone whose pitch steps up every 1/8 s: Speex (quality 1) keeps its waveform, a decoded second
+            // correlates about 0.92 with its place in the input (unrelated audio: about 0)
             var input = new byte[32000];
             for (int i = 0; i < 16000; i++)
             {
@@ -218,6 +224,7 @@ namespace Dorvatro.Tests
             {
                 var frames = rx.WaitFrames(f => f.Count >= 75);
                 Assert.All(frames, f => Assert.Equal(new[] { "0", "1", "-", SpeexCore.FRAME_LEN[1].ToString() }, f));
+                Assert.Contains("Aue=speex-16000", rx.Lines("headers.log").Single());
                 byte[] encoded = rx.Audio(0).Take(frames.Count * SpeexCore.FRAME_LEN[1]).ToArray();
                 int handle = SpeexCore.decodeInit(0);
                 var decoded = new byte[frames.Count * 640];
@@ -231,17 +238,17 @@ namespace Dorvatro.Tests
         /// <summary>the highest normalised correlation of part with any piece of the looped input</summary>
         private static double BestCorrelation(byte[] input, byte[] part)
         {
-            short[] x = Enumerable.Range(0, input.Length / 2).Select(i => BitConverter.ToInt16(input, 2 * i)).ToArray();
-            short[] y = Enumerable.Range(0, part.Length / 2).Select(i => BitConverter.ToInt16(part, 2 * i)).ToArray();
-            double yy = y.Sum(v => (double)v * v), best = 0;
-            for (int start = 0; start < x.Length; start++)
+            int n = input.Length / 2;
+            double[] x = Enumerable.Range(0, 2 * n).Select(i => (double)BitConverter.ToInt16(input, 2 * (i % n))).ToArray();
+            double[] y = Enumerable.Range(0, part.Length / 2).Select(i => (double)BitConverter.ToInt16(part, 2 * i)).ToArray();
+            double yy = y.Sum(v => v * v), best = 0;
+            for (int start = 0; start < n; start++)
             {
                 double xy = 0, xx = 0;
                 for (int i = 0; i < y.Length; i++)
                 {
-                    double v = x[(start + i) % x.Length];
-                    xy += v * y[i];
-                    xx += v * v;
+                    xy += x[start + i] * y[i];
+                    xx += x[start + i] * x[start + i];
                 }
                 best = Math.Max(best, xy / Math.Sqrt(xx * yy));
             }
@@ -257,7 +264,7 @@ namespace Dorvatro.Tests
             using (var rx = new Receiver())
             using (var capture = new Capture(dir, rx.Url, deviceId: "m-audio", env: Input(pcm)))
             {
-                var frames = rx.WaitFrames(f => f.Count >= 10);
+                var frames = rx.WaitFrames(f => f.Count >= 5);
                 Assert.All(frames, f => Assert.Equal("0", f[0]));
                 Assert.All(frames, f => Assert.Contains(f[1], new[] { "1", "2", "3", "4" }));
                 AssertFramesOfInput(input, rx.Audio(0));

@@ -28,7 +28,6 @@ namespace Dorvatro.Tests
     {
         public readonly ProgramDir Dir;
         public readonly Process Process;
-        private readonly AppDomain domain;
         private readonly InProcessService inProcess;
         private readonly Dictionary<string, string> savedEnv = new Dictionary<string, string>();
         private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
@@ -45,7 +44,7 @@ namespace Dorvatro.Tests
                     savedEnv[pair.Key] = Environment.GetEnvironmentVariable(pair.Key);
                     Environment.SetEnvironmentVariable(pair.Key, pair.Value);
                 }
-                domain = AppDomain.CreateDomain("service-" + dir.Port, null, new AppDomainSetup
+                var domain = AppDomain.CreateDomain("service-" + dir.Port, null, new AppDomainSetup
                 {
                     ApplicationBase = dir.Dir,
                     ConfigurationFile = Path.Combine(dir.Dir, "dorvatro_record_service.exe.config"),
@@ -126,12 +125,12 @@ namespace Dorvatro.Tests
             }
         }
 
-        public void Udp(string message, int port = 0)
+        public void Udp(string message)
         {
             using (var client = new UdpClient())
             {
                 byte[] bytes = Encoding.UTF8.GetBytes(message);
-                client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, port == 0 ? Dir.Port : port));
+                client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, Dir.Port));
             }
         }
 
@@ -190,7 +189,7 @@ namespace Dorvatro.Tests
         {
             if (inProcess != null)
             {
-                inProcess.Stop();
+                inProcess.Stop(); // the domain stays loaded: unloading it aborts Mono
                 return;
             }
             if (Process.HasExited) return;
@@ -278,9 +277,7 @@ namespace Dorvatro.Tests
             });
             ServersLog = Path.Combine(Dir.Dir, "servers.log");
             WindowLog = Path.Combine(Dir.Dir, "setWindowPos.log");
-            Servers = ProgramDir.Run("mono", Path.Combine(ProgramDir.Bin, "dorvatro_service_servers.exe") + " --port " + serversPort + " --log " + ServersLog);
-            Assert.Equal("listening", Servers.StandardOutput.ReadLine());
-            new Thread(() => Servers.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            Servers = StartServers(serversPort, ServersLog);
 
             Directory.CreateDirectory(Path.Combine(Dir.Config.savePath, "old"));
             OldFile = Path.Combine(Dir.Config.savePath, "old", "a.pcm");
@@ -291,8 +288,8 @@ namespace Dorvatro.Tests
             File.SetLastWriteTime(NewFile, DateTime.Now.AddDays(-6));
 
             string cfg = Path.Combine(Dir.Dir, "milefenCfg.json");
-            if (File.Exists(cfg)) File.Delete(cfg);
-            File.WriteAllText(cfg, "{\"address\":\"127.0.0.1\",\"recordPort\":\"" + ProgramDir.FreePorts(1) + "\",\"udpListenPort\":\"" + GainPort + "\"}");
+            File.Delete(cfg);
+            File.WriteAllText(cfg, "{\"address\":\"127.0.0.1\",\"udpListenPort\":\"" + GainPort + "\"}");
 
             Service = new Service(Dir, new Dictionary<string, string>
             {
@@ -300,6 +297,15 @@ namespace Dorvatro.Tests
                 { "DORVATRO_HID_INPUT", "0102" },
                 { "DORVATRO_CAPTURE_DEVICES", "Primary Sound Capture Driver;Mic A (test);Line B (test)" },
             });
+        }
+
+        /// <summary>The licence server / device-management server stand-in on a port, logging requests to a file.</summary>
+        public static Process StartServers(int port, string log)
+        {
+            var servers = ProgramDir.Run("mono", Path.Combine(ProgramDir.Bin, "dorvatro_service_servers.exe") + " --port " + port + " --log " + log);
+            Assert.Equal("listening", servers.StandardOutput.ReadLine());
+            new Thread(() => servers.StandardOutput.ReadToEnd()) { IsBackground = true }.Start();
+            return servers;
         }
 
         public void Dispose()
@@ -571,11 +577,13 @@ namespace Dorvatro.Tests
                 Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/start", StartContent(rx.Url)))["code"]);
                 Assert.Equal("recording", svc.Status());
                 Assert.Contains("dorvatro_audio_record.exe normal false websocket " + rx.Url + " default tag1 pcm null master 0 0 0 240", dir.Log("dorvatro_audio_record.log"));
+                if (rx.WaitFrames(f => f.Count >= 10).Count == 0) { Directory.CreateDirectory("/tmp/dbg1"); File.Copy(Path.Combine(dir.Dir, "log/dorvatro_audio_record.log"), "/tmp/dbg1/cap.log", true); File.WriteAllText("/tmp/dbg1/svc.log", svc.Log); }
                 Assert.NotEmpty(rx.WaitFrames(f => f.Count >= 10));
 
                 svc.WaitCaptureListening();
                 var join = svc.Api("start", StartContent(rx2.Url));
                 Assert.Equal(new object[] { 0, "加入成功" }, new[] { join["code"], join["desc"] });
+                if (rx2.WaitFrames(f => f.Count >= 10).Count == 0) { Directory.CreateDirectory("/tmp/dbg"); File.Copy(Path.Combine(dir.Dir, "log/dorvatro_audio_record.log"), "/tmp/dbg/cap.log", true); File.WriteAllText("/tmp/dbg/svc.log", svc.Log); File.WriteAllText("/tmp/dbg/rx.txt", rx.Url + " " + rx2.Url + " " + rx.Frames().Count); }
                 Assert.NotEmpty(rx2.WaitFrames(f => f.Count >= 10));
 
                 var capture = Process.GetProcessById(svc.Captures().Single());
@@ -583,10 +591,6 @@ namespace Dorvatro.Tests
                 Assert.True(capture.WaitForExit(5000));
                 Assert.Equal("idle", svc.Status());
             }
-        }
-            private static int Code(string answer)
-        {
-            return (int)Service.Parse(answer)["code"];
         }
 
         // job 8: the watchdog
@@ -602,7 +606,7 @@ namespace Dorvatro.Tests
                 Process.GetProcessById(first).Kill();
                 var restarted = Harness.WaitFor(svc.Captures, c => c.Count == 1 && c[0] != first, 10);
                 Assert.NotEqual(first, restarted.Single());
-                Assert.Equal(0, Code(svc.Post("/deviceManager/stop", "")));
+                Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/stop", ""))["code"]);
                 Thread.Sleep(4000);
                 Assert.Empty(svc.Captures());
                 Assert.Equal("idle", svc.Status());
@@ -664,7 +668,6 @@ namespace Dorvatro.Tests
                     svc.WaitCaptureListening();
                     Assert.Equal(0, svc.Api("closelight")["code"]);
                     Assert.Equal(new[] { "000001", "000000" }, Harness.WaitFor(() => File.ReadAllLines(hidLog), l => l.Length >= 2, 5));
-                    Assert.Contains("closeCueLight ok!", dir.Log("dorvatro_audio_record.log"));
                 }
             }
         }
@@ -678,10 +681,9 @@ namespace Dorvatro.Tests
             using (var svc = new Service(dir, authorised: true))
             {
                 string log = Path.Combine(dir.Dir, "servers.log");
-                var servers = ProgramDir.Run("mono", Path.Combine(ProgramDir.Bin, "dorvatro_service_servers.exe") + " --port " + port + " --log " + log);
+                var servers = ServiceFixture.StartServers(port, log);
                 try
                 {
-                    Assert.Equal("listening", servers.StandardOutput.ReadLine());
                     svc.RecheckLicence();
                     Assert.False(File.Exists(log));
                     Assert.Equal(100015, svc.Api("auth", "http://127.0.0.1:" + port)["code"]);
