@@ -79,17 +79,28 @@ namespace Dorvatro.Tests
 
         public string Get(string path)
         {
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
-                return client.DownloadString("http://127.0.0.1:" + Dir.Port + path);
+            return Request("GET", path, null);
         }
 
         public string Post(string path, string body)
         {
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            return Request("POST", path, body);
+        }
+
+        private string Request(string method, string path, string body)
+        {
+            var request = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + Dir.Port + path);
+            request.Method = method;
+            request.Timeout = 30000;
+            if (body != null)
             {
-                client.Headers[HttpRequestHeader.ContentType] = "text/plain";
-                return client.UploadString("http://127.0.0.1:" + Dir.Port + path, body);
+                request.ContentType = "text/plain";
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                using (var stream = request.GetRequestStream()) stream.Write(bytes, 0, bytes.Length);
             }
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                return reader.ReadToEnd();
         }
 
         /// <summary>POST /api with an action; the ActionResult as a dictionary.</summary>
@@ -154,14 +165,6 @@ namespace Dorvatro.Tests
                 .SelectMany(f => File.ReadAllLines(f).Skip(1))
                 .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 .Any(f => f[1].EndsWith(local) && (proto == "udp" || f[3] == "0A"));
-        }
-
-        /// <summary>A ProgramDir whose WebSocket port (config.port + 1) no later FreePorts call hands out.</summary>
-        public static ProgramDir NewDir(string deviceId = "default", Action<record::com.milefen.dorvatro.util.Config> edit = null)
-        {
-            var dir = new ProgramDir(deviceId, edit);
-            while (ProgramDir.FreePorts(1) <= dir.Port + 1) { }
-            return dir;
         }
 
         public static Dictionary<string, object> Parse(string json)
@@ -268,7 +271,7 @@ namespace Dorvatro.Tests
             int serversPort = ProgramDir.FreePorts(1);
             GainPort = ProgramDir.FreePorts(1);
             ServersUrl = "http://127.0.0.1:" + serversPort;
-            Dir = Service.NewDir("default", c =>
+            Dir = new ProgramDir("default", c =>
             {
                 c.is_select_server = true;
                 c.server_url = ServersUrl;
@@ -346,7 +349,7 @@ namespace Dorvatro.Tests
         [Fact]
         public void StartOpensHttpUdpAndWebSocketAndTermClosesThem()
         {
-            using (var dir = Service.NewDir())
+            using (var dir = new ProgramDir())
             using (var svc = new Service(dir))
             {
                 Assert.True(Service.Bound("udp", dir.Port) && Service.Bound("tcp", dir.Port) && Service.Bound("tcp", dir.Port + 1));
@@ -515,7 +518,7 @@ namespace Dorvatro.Tests
         [Fact]
         public void RegistersWithTheDeviceManagementServerThenReportsItsStatus()
         {
-            var lines = Harness.WaitFor(() => File.ReadAllLines(fx.ServersLog).Where(l => !l.StartsWith("GET")).ToList(), l => l.Count >= 2, 10);
+            var lines = Harness.WaitFor(() => File.Exists(fx.ServersLog) ? File.ReadAllLines(fx.ServersLog).Where(l => !l.StartsWith("GET")).ToList() : new List<string>(), l => l.Count >= 2, 10);
             Assert.StartsWith("POST /register {", lines[0]);
             Assert.Contains("\"meetingRoom\":\"room-1\"", lines[0]);
             Assert.Equal("POST /report {\"status\":\"idle\"}", lines[1]);
@@ -542,7 +545,7 @@ namespace Dorvatro.Tests
         [Fact]
         public void CrossOriginServesTheRoutesWithCorsHeadersAndAnswersOptions()
         {
-            using (var dir = Service.NewDir("default", c => c.support_cross_origin = true))
+            using (var dir = new ProgramDir("default", c => c.support_cross_origin = true))
             using (var svc = new Service(dir))
             {
                 var options = (HttpWebRequest)WebRequest.Create("http://127.0.0.1:" + dir.Port + "/api");
@@ -568,7 +571,7 @@ namespace Dorvatro.Tests
         [Fact]
         public void StartBehindTheGateChecksTheUrlStartsTheCaptureAndStopEndsIt()
         {
-            using (var dir = Service.NewDir("default", c => c.open_multi_recording = true))
+            using (var dir = new ProgramDir("default", c => c.open_multi_recording = true))
             using (var rx = new Receiver())
             using (var rx2 = new Receiver())
             using (var svc = new Service(dir, authorised: true))
@@ -577,14 +580,12 @@ namespace Dorvatro.Tests
                 Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/start", StartContent(rx.Url)))["code"]);
                 Assert.Equal("recording", svc.Status());
                 Assert.Contains("dorvatro_audio_record.exe normal false websocket " + rx.Url + " default tag1 pcm null master 0 0 0 240", dir.Log("dorvatro_audio_record.log"));
-                if (rx.WaitFrames(f => f.Count >= 10).Count == 0) { Directory.CreateDirectory("/tmp/dbg1"); File.Copy(Path.Combine(dir.Dir, "log/dorvatro_audio_record.log"), "/tmp/dbg1/cap.log", true); File.WriteAllText("/tmp/dbg1/svc.log", svc.Log); }
-                Assert.NotEmpty(rx.WaitFrames(f => f.Count >= 10));
+                Assert.True(rx.WaitFrames(f => f.Count >= 10).Count >= 10);
 
                 svc.WaitCaptureListening();
                 var join = svc.Api("start", StartContent(rx2.Url));
                 Assert.Equal(new object[] { 0, "加入成功" }, new[] { join["code"], join["desc"] });
-                if (rx2.WaitFrames(f => f.Count >= 10).Count == 0) { Directory.CreateDirectory("/tmp/dbg"); File.Copy(Path.Combine(dir.Dir, "log/dorvatro_audio_record.log"), "/tmp/dbg/cap.log", true); File.WriteAllText("/tmp/dbg/svc.log", svc.Log); File.WriteAllText("/tmp/dbg/rx.txt", rx.Url + " " + rx2.Url + " " + rx.Frames().Count); }
-                Assert.NotEmpty(rx2.WaitFrames(f => f.Count >= 10));
+                Assert.True(rx2.WaitFrames(f => f.Count >= 10).Count >= 10);
 
                 var capture = Process.GetProcessById(svc.Captures().Single());
                 Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/stop", ""))["code"]);
@@ -598,7 +599,7 @@ namespace Dorvatro.Tests
         public void WatchdogRestartsOnlyACaptureThatDiedWhileRecording()
         {
             using (var rx = new Receiver())
-            using (var dir = Service.NewDir())
+            using (var dir = new ProgramDir())
             using (var svc = new Service(dir, authorised: true))
             {
                 Assert.Equal(0, svc.Api("start", StartContent(rx.Url))["code"]);
@@ -618,7 +619,7 @@ namespace Dorvatro.Tests
         public void CaptureReportsMoveTheStatus()
         {
             using (var rx = new Receiver())
-            using (var dir = Service.NewDir("default", c => c.open_timeout_restart = true))
+            using (var dir = new ProgramDir("default", c => c.open_timeout_restart = true))
             using (var svc = new Service(dir, authorised: true))
             {
                 Assert.Equal(0, svc.Api("start", StartContent(rx.Url))["code"]);
@@ -644,7 +645,7 @@ namespace Dorvatro.Tests
         public void AFailedCaptureStartEndsTheWaitWithItsCode()
         {
             using (var rx = new Receiver())
-            using (var dir = Service.NewDir())
+            using (var dir = new ProgramDir())
             using (var svc = new Service(dir, authorised: true))
             {
                 var answer = svc.Api("start", StartContent(rx.Url, "telephone"));
@@ -658,7 +659,7 @@ namespace Dorvatro.Tests
         public void CloselightTurnsOffTheCueLightOfTheCapture()
         {
             using (var rx = new Receiver())
-            using (var dir = Service.NewDir())
+            using (var dir = new ProgramDir())
             {
                 string hidLog = Path.Combine(dir.Dir, "hid.log");
                 using (var svc = new Service(dir, new Dictionary<string, string> { { "DORVATRO_HID_LOG", hidLog } }, authorised: true))
@@ -677,7 +678,7 @@ namespace Dorvatro.Tests
         public void LicenceRecheckUsesTheStoredHost()
         {
             int port = ProgramDir.FreePorts(1);
-            using (var dir = Service.NewDir())
+            using (var dir = new ProgramDir())
             using (var svc = new Service(dir, authorised: true))
             {
                 string log = Path.Combine(dir.Dir, "servers.log");

@@ -48,7 +48,7 @@ namespace com.milefen.dorvatro.record
         private MainForm mainForm = null;
 
         //保存在线的client连接
-        private Dictionary<String, WebSocketSender> onlineClientMap = new Dictionary<string, WebSocketSender>();
+        private ConcurrentDictionary<String, WebSocketSender> onlineClientMap = new ConcurrentDictionary<string, WebSocketSender>();
 
         public AudioDataSend(MainForm mainForm, Settings settings, bool isDoubleChannel)
         {
@@ -425,7 +425,7 @@ namespace com.milefen.dorvatro.record
             LogUtil.Info("创建音频发生ws链接：url:" + url);
             LogUtil.Info("headers：" + headerInfoLog.ToString());
 
-            onlineClientMap.Add(startEvent.url, webSocketSender);
+            onlineClientMap.TryAdd(startEvent.url, webSocketSender);
         }
 
 
@@ -466,7 +466,7 @@ namespace com.milefen.dorvatro.record
             if (webSocketSender != null)
             {
                 webSocketSender.close();
-                onlineClientMap.Remove(wsUrl);
+                onlineClientMap.TryRemove(wsUrl, out webSocketSender);
             }
         }
 
