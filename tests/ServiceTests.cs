@@ -136,12 +136,15 @@ namespace Dorvatro.Tests
             }
         }
 
-        public void Udp(string message)
+        public void Udp(params string[] messages)
         {
             using (var client = new UdpClient())
             {
-                byte[] bytes = Encoding.UTF8.GetBytes(message);
-                client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, Dir.Port));
+                foreach (string message in messages)
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(message);
+                    client.Send(bytes, bytes.Length, new IPEndPoint(IPAddress.Loopback, Dir.Port));
+                }
             }
         }
 
@@ -151,10 +154,16 @@ namespace Dorvatro.Tests
             Assert.True(Harness.WaitFor(() => Bound("udp", Dir.Port - 1), b => b, 10));
         }
 
-        /// <summary>A report_proc of the capture program, as it sends it to the service's UDP port.</summary>
+        /// <summary>Sends a report_proc of the capture program to the service's UDP port.</summary>
         public void Report(string desc, int code)
         {
-            Udp(Json.Serialize(new { action = "report_proc", content = Json.Serialize(new { desc, code, micids = "" }) }));
+            Udp(ReportMessage(desc, code));
+        }
+
+        /// <summary>A report_proc of the capture program, as it sends it.</summary>
+        public static string ReportMessage(string desc, int code)
+        {
+            return Json.Serialize(new { action = "report_proc", content = Json.Serialize(new { desc, code, micids = "" }) });
         }
 
         /// <summary>True when a socket of this machine is bound to the port (TCP: listening), from /proc/net.</summary>
@@ -398,6 +407,8 @@ namespace Dorvatro.Tests
             expected[0] = "默认麦克风";
             expected[4] = "腾智会议系统";
             Assert.Equal(expected, Names(zh, "device_name"));
+            // the answer is a copy: a language asked for once does not stay in the configuration
+            Assert.Equal(fx.Dir.Config.all_devices.Select(d => d.device_name), Names(Service.Parse(Svc.Get("/enable"))["Configs"], "device_name"));
         }
 
         // job 4
@@ -474,6 +485,9 @@ namespace Dorvatro.Tests
         [Fact]
         public void VolumeOfDevice13GoesToTheMilefenGainPort()
         {
+            // nothing on the gain port: the service answers its volume error
+            Assert.Equal(100013, Svc.Api("getVolume", "{\"device_index\":13}")["code"]);
+            Assert.Equal(100013, Svc.Api("setVolume", "{\"device_index\":13,\"device_volume\":60}")["code"]);
             string log = Path.Combine(fx.Dir.Dir, "milefen.log");
             var device = ProgramDir.Run("mono", Path.Combine(ProgramDir.Bin, "dorvatro_device_standin.exe") + " milefen --port " + ProgramDir.FreePorts(1)
                 + " --http-port " + ProgramDir.FreePorts(1) + " --gain 30 --gain-udp " + fx.GainPort + " --log " + log);
@@ -577,9 +591,11 @@ namespace Dorvatro.Tests
             using (var svc = new Service(dir, authorised: true))
             {
                 Assert.Equal(100010, svc.Api("start", StartContent("ws://other.example/rec"))["code"]);
-                Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/start", StartContent(rx.Url)))["code"]);
+                // no clientTag and no aue: the capture gets null and pcm in their places
+                string noTag = new JavaScriptSerializer().Serialize(new { url = rx.Url, param = "{\"device_id\":\"default\"}" });
+                Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/start", noTag))["code"]);
                 Assert.Equal("recording", svc.Status());
-                Assert.Contains("dorvatro_audio_record.exe normal false websocket " + rx.Url + " default tag1 pcm null master 0 0 0 240", dir.Log("dorvatro_audio_record.log"));
+                Assert.Contains("dorvatro_audio_record.exe normal false websocket " + rx.Url + " default null pcm null master 0 0 0 240", dir.Log("dorvatro_audio_record.log"));
                 Assert.True(rx.WaitFrames(f => f.Count >= 10).Count >= 10);
 
                 svc.WaitCaptureListening();
@@ -591,6 +607,10 @@ namespace Dorvatro.Tests
                 Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/stop", ""))["code"]);
                 Assert.True(capture.WaitForExit(5000));
                 Assert.Equal("idle", svc.Status());
+                // the stop left no client behind: the first URL starts a new recording
+                var again = svc.Api("start", StartContent(rx.Url));
+                Assert.Equal(new object[] { 0, "started" }, new[] { again["code"], again["desc"] });
+                Assert.Single(svc.Captures());
             }
         }
 
@@ -628,6 +648,13 @@ namespace Dorvatro.Tests
                 {
                     svc.Report(step.Item1, step.Item2);
                     Assert.Equal(step.Item3, Harness.WaitFor(svc.Status, s => s == step.Item3, 5));
+                }
+                // created and started sent back to back are handled in that order
+                for (int i = 0; i < 20; i++)
+                {
+                    svc.Udp(Service.ReportMessage("created", 0), Service.ReportMessage("started", 0));
+                    Thread.Sleep(200);
+                    Assert.Equal("recording", svc.Status());
                 }
                 int first = svc.Captures().Single();
                 svc.Report("timeout", 16);

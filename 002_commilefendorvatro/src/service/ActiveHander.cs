@@ -98,7 +98,9 @@ namespace com.milefen.dorvatro.service
 
         public ActionResult StopRecord()
         {
-            return mRecordController.onStopRecord();
+            ActionItem actionItem = new ActionItem();
+            actionItem.action = ActionType.ACTION_STOP;
+            return mRecordController.onAction("127.0.0.1", actionItem.toJSONString());
         }
     }
 }

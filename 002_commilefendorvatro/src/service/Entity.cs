@@ -373,13 +373,13 @@ namespace com.milefen.dorvatro.service
 
         /// <summary>
         /// Builds a space-separated command line. A setting that contains spaces or is empty shifts
-        /// every later positional argument.
+        /// every later positional argument, so a missing client tag or aue goes as null and pcm.
         /// </summary>
         private void doStart()
         {
             try
             {
-                string arg = " normal false websocket " + mSettings.mDataUrl + " " + mSettings.mDeviceId + " " + mSettings.mClientTag + " " + mSettings.mAue + " " + mSettings.mConfig.cur_device.device_ids + " " + mSettings.audioTag + " " + mSettings.isSendAudio + " " + mSettings.isSave + " " + mSettings.isAppend + " " + mSettings.saveMaxDuration;
+                string arg = " normal false websocket " + mSettings.mDataUrl + " " + mSettings.mDeviceId + " " + (String.IsNullOrEmpty(mSettings.mClientTag) ? "null" : mSettings.mClientTag) + " " + (String.IsNullOrEmpty(mSettings.mAue) ? "pcm" : mSettings.mAue) + " " + mSettings.mConfig.cur_device.device_ids + " " + mSettings.audioTag + " " + mSettings.isSendAudio + " " + mSettings.isSave + " " + mSettings.isAppend + " " + mSettings.saveMaxDuration;
                 LogUtil.Debug("RecordProc thread start process:" + arg, null);
                 mSubProc = Process.Start(mSettings.mRootPath + SUB_PROC, arg);
                 if (mSubProc != null)

@@ -65,6 +65,7 @@ namespace com.milefen.dorvatro.service
                 checkAuthTimer.Elapsed += CheckAuthTimer_Elapsed;
                 checkAuthTimer.Start();
             }
+            clientSocket.ReceiveTimeout = 3000;
             init();
 
             //开启后台自动清理文件任务
@@ -1074,7 +1075,7 @@ namespace com.milefen.dorvatro.service
                     ret.Configs = new List<DeviceConfig>();
                     foreach (DeviceConfig iDeviceConfig in mSettings.mConfig.all_devices)
                     {
-                        DeviceConfig deviceConfig = iDeviceConfig;
+                        DeviceConfig deviceConfig = JSONObject.Deserialize<DeviceConfig>(iDeviceConfig.toJSONString());
 
                         if (!String.IsNullOrEmpty(lang))
                         {
