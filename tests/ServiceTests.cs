@@ -384,7 +384,7 @@ namespace Dorvatro.Tests
             IPAddress ip = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
             Assert.Equal(ip.ToString(), config["ip"]);
             var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetIPProperties().UnicastAddresses.Any(u => u.Address.Equals(ip)));
-            string mac = BitConverter.ToString(nic == null ? new byte[6] : nic.GetPhysicalAddress().GetAddressBytes());
+            string mac = nic == null ? "by ip:" + ip + " not find mac" : BitConverter.ToString(nic.GetPhysicalAddress().GetAddressBytes());
             Assert.Equal(mac, config["mac"]);
             Assert.Equal("1.0.0.0", state["server_version"]);
             Assert.Equal(FileVersionInfo.GetVersionInfo(Path.Combine(ProgramDir.Bin, "dorvatro_audio_record.exe")).FileVersion, state["recordProc_version"]);
@@ -591,6 +591,8 @@ namespace Dorvatro.Tests
             using (var svc = new Service(dir, authorised: true))
             {
                 Assert.Equal(100010, svc.Api("start", StartContent("ws://other.example/rec"))["code"]);
+                // the host is what follows the user information
+                Assert.Equal(100010, svc.Api("start", StartContent("ws://127.0.0.1:pw@other.example/rec"))["code"]);
                 // no clientTag and no aue: the capture gets null and pcm in their places
                 string noTag = new JavaScriptSerializer().Serialize(new { url = rx.Url, param = "{\"device_id\":\"default\"}" });
                 Assert.Equal(0, Service.Parse(svc.Post("/deviceManager/start", noTag))["code"]);
@@ -678,6 +680,15 @@ namespace Dorvatro.Tests
                 var answer = svc.Api("start", StartContent(rx.Url, "telephone"));
                 Assert.Equal(new object[] { -1, "started" }, new[] { answer["code"], answer["desc"] });
                 Assert.Equal("start_fail", svc.Status());
+            }
+            // a capture program that can't be started ends the wait too
+            using (var rx = new Receiver())
+            using (var dir = new ProgramDir())
+            using (var svc = new Service(dir, authorised: true))
+            {
+                File.Delete(Path.Combine(dir.Dir, "dorvatro_audio_record.exe"));
+                Assert.Equal(-1, svc.Api("start", StartContent(rx.Url))["code"]);
+                Assert.Equal("idle", svc.Status());
             }
         }
 

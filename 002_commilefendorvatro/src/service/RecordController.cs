@@ -253,7 +253,7 @@ namespace com.milefen.dorvatro.service
                             IAsyncResult ar = ad.BeginInvoke("manual", null, null);
                             while (true)
                             {
-                                if (mStatus == "started" || mStatus == "recording" || mStatus == "start_fail")
+                                if (mStatus == "started" || mStatus == "recording" || mStatus == "start_fail" || (ar.IsCompleted && mStatus == "idle"))
                                 {
                                     break;
                                 }
@@ -580,15 +580,18 @@ namespace com.milefen.dorvatro.service
             {
                 mStartTime = "";
                 mLaunchType = "";
-                mRecordProc.start();
-                mStartTime = LogUtil.getDateTime();
                 mStatus = "starting";
+                if (mRecordProc.start() != 0)
+                {
+                    throw new Exception(ErrorCode.录音开始异常.ToString());
+                }
+                mStartTime = LogUtil.getDateTime();
             }
             catch (Exception e)
             {
                 mStatus = "idle";
-                ret.code = -1;
-                ret.desc = e.ToString();
+                mLastError = ret.code = -1;
+                mLastDesc = ret.desc = e.ToString();
                 
                 
                 LogUtil.Error("onStartRecord error", e);
@@ -1143,6 +1146,7 @@ namespace com.milefen.dorvatro.service
             {
                 host = url;
             }
+            host = host.Substring(host.LastIndexOf('@') + 1);
             if (String.IsNullOrEmpty(host))
             {
                 return false;

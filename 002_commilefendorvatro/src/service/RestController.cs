@@ -19,10 +19,10 @@ namespace com.milefen.dorvatro.service
         public RestController(RecordController recordController,int port)
         {
             mHost = new WebServiceHost(this, new Uri("http://localhost:"+port));
+            mActiveHander = new ActiveHander(recordController);
             
             mHost.Open();
             LogUtil.Debug("RestController http://localhost:" + port + " open ok");
-            mActiveHander = new ActiveHander(recordController);
             
         }
 

@@ -79,9 +79,12 @@ namespace com.milefen.dorvatro.util
                 byte[] macBytes = new byte[6];
                 int intAddr = inet_addr(ip);
                 int macLength = 6;
-                SendARP(intAddr, 0, macBytes, ref macLength);
+                int error = SendARP(intAddr, 0, macBytes, ref macLength);
+                if (error != 0)
+                {
+                    throw new System.ComponentModel.Win32Exception(error);
+                }
                 // Formats six bytes as hyphen-separated hex pairs such as "0A-1B-2C-3D-4E-5F".
-                // SendARP's return code is not checked.
                 mac = BitConverter.ToString(macBytes, 0, 6);
             }
             catch(Exception ex)

@@ -51,7 +51,7 @@ namespace com.milefen.dorvatro.util
 
         /// <summary>
         /// comName has the form "port,type,end,index:length", e.g. "COM3,B,13,2:4". With fewer than
-        /// four fields only the port name is taken.
+        /// four fields only the port name is taken, and each chunk read is forwarded as one frame.
         /// </summary>
         public void initCom(String comName, int rate, int recvPort)
         {
@@ -278,8 +278,9 @@ namespace com.milefen.dorvatro.util
     
         private void ProcessQueue(object param)
         {
-            // Runs until closeCom clears is_init. It polls the queue without waiting.
-            while (mContext.is_init)
+            // Runs until closeCom clears is_init or a reopen gives a new queue. It polls the queue
+            // without waiting.
+            while (mContext.is_init && param == _comReadBufferQueue)
             {
                 try
                 {
@@ -401,10 +402,10 @@ namespace com.milefen.dorvatro.util
             {
                 return new byte[0];
             }
-            // Commas and spaces both separate values. Empty or out-of-range entries fail to parse
-            // and stay 0, e.g. "1,,2" gives bytes 1, 0, 2.
+            // Commas and spaces both separate values, e.g. "1,,2" gives bytes 1, 2. An entry that is
+            // not a byte fails the whole write.
             buffer = buffer.Replace(',', ' ').Trim();
-            string[] bts = buffer.Split(' ');
+            string[] bts = buffer.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             byte[] bytes = new byte[bts.Length];
             for (int i = 0; i < bytes.Length; i++)
             {
@@ -415,6 +416,7 @@ namespace com.milefen.dorvatro.util
                 catch(Exception e)
                 {
                     LogUtil.Debug("to byte error:" + bts[i], e);
+                    throw;
                 }
             }
             return bytes;
@@ -472,7 +474,7 @@ namespace com.milefen.dorvatro.util
                 // Each successful open starts a fresh queue and a new worker that runs while
                 // is_init stays true.
                 _comReadBufferQueue = new ConcurrentQueue<byte[]>();
-                ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessQueue));
+                ThreadPool.QueueUserWorkItem(new WaitCallback(ProcessQueue), _comReadBufferQueue);
                 LogUtil.Debug("SerialPort Open Ok:" + mContext.name + ":" + mContext.rate);
             }
             catch (Exception e)
@@ -529,7 +531,7 @@ namespace com.milefen.dorvatro.util
             public int rate;
             public bool is_init;
             public char type;
-            public String end;
+            public String end = "";
             public String begin;
             public int length;
             public String id_flag;

@@ -36,13 +36,14 @@ namespace com.milefen.dorvatro.util
    
         private  void Listening()
         {
+            UdpClient udp = null;
             try
             {
                 // The socket is bound inside the worker. If binding fails, the outer catch logs it
-                // and mListening becomes false.
-                mUpd = new UdpClient(mPort);
+                // and mListening becomes false. A later start's socket ends this worker.
+                udp = mUpd = new UdpClient(mPort);
                 IPEndPoint endoit = new IPEndPoint(IPAddress.Any, 0);
-                while (mListening)
+                while (mListening && udp == mUpd)
                 {
                     try
                     {
@@ -76,7 +77,14 @@ namespace com.milefen.dorvatro.util
                 LogUtil.log.Debug(ex.ToString());
             }finally
             {
-                mListening = false;
+                if (udp == mUpd)
+                {
+                    mListening = false;
+                }
+                if (udp != null)
+                {
+                    udp.Close();
+                }
             }
         }// end Listening();
 
