@@ -37,8 +37,8 @@ namespace com.milefen.dorvatro.record
             mSettings = setting;
             LogUtil.Info("control deviceId:" + mSettings.mDeviceId);
             // Picks the device driver by mDeviceId. An unknown id, or "yuanpan"/"boschdcn_ccub2"
-            // with an unmatched sub-setting, leaves mMultiRecord null, and the event subscription
-            // below then throws.
+            // with an unmatched sub-setting, leaves mMultiRecord null, and start() then reports a
+            // failed start.
             switch (mSettings.mDeviceId)
             {
                 case "tendzone"://音领声卡
@@ -126,8 +126,11 @@ namespace com.milefen.dorvatro.record
                     break;
 
             }
-            mMultiRecord.AudioBuffReceived += onAudioBuffReceived;
-            mMultiRecord.MicidsChanged += mMultiRecord_MicdsChanged;
+            if (mMultiRecord != null)
+            {
+                mMultiRecord.AudioBuffReceived += onAudioBuffReceived;
+                mMultiRecord.MicidsChanged += mMultiRecord_MicdsChanged;
+            }
             this.audioDataSend = audioDataSend;
             mChannelNum = mSettings.mConfig.cur_device.channel_number;
             // Separation by the AI engine (WCT) needs at least two channels, so it is forced off
@@ -202,6 +205,7 @@ namespace com.milefen.dorvatro.record
             {
                 mLastDataTime = DateTime.Now.Ticks;
             }
+            if (mMultiRecord == null) return (int)ErrorCode.录音开始异常;
             return mMultiRecord.start(mChannelNum, mSettings.mConfig.cur_device.driver_name);
         }
 
@@ -243,7 +247,16 @@ namespace com.milefen.dorvatro.record
                 LogUtil.Info("结束录音！");
                 closeCueLight();//关闭灯光
                 //控制录音程序停止
-                mMultiRecord.stop();
+                if (mMultiRecord != null) mMultiRecord.stop();
+                if (mWavStreams != null)
+                {
+                    for (int i = 0; i < mWavStreams.Length; i++)
+                    {
+                        if (mWavStreams[i] != null) mWavStreams[i].Dispose();
+                        mWavStreams[i] = null;
+                    }
+                }
+                mLastDataTime = 0;
 
                 audioDataSend.CloseConnect();
                 UiUtil.setUiStoped();
@@ -271,7 +284,7 @@ namespace com.milefen.dorvatro.record
             mLogCount++;
             if (mLogCount > mChannelNum * DATA_LOG_INTERVAL)
             {
-                LogUtil.log.Info("onAudioBuffReceived " + e.mChannelId + " length=" + e.mData.Length + " index=" + index);
+                LogUtil.log.Info("onAudioBuffReceived " + e.mChannelId + " length=" + (e.mData == null ? 0 : e.mData.Length) + " index=" + index);
                 mLogCount = 0;
             }
             if (index < 0 || mValues.Length == 0) return;
@@ -292,7 +305,7 @@ namespace com.milefen.dorvatro.record
             #endregion
             if (mSettings.mConfig.open_wct)
             {
-                if (mSettings.mConfig.save_pcm)
+                if (mSettings.mConfig.save_pcm && e.mData != null)
                 {
                     if (mWavStreams[e.mChannelId] == null)
                     {

@@ -233,6 +233,8 @@ namespace com.milefen.dorvatro.record
             Console.Out.WriteLine("启动录音:" + result);
             if (result == 0)
                 ThreadPool.QueueUserWorkItem(SendDataThread);
+            else
+                mIsRecording = false;
             return result;
         }
         protected virtual int DoStart(int channelNum, string driverName)

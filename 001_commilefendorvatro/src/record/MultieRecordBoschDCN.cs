@@ -119,9 +119,9 @@ namespace com.milefen.dorvatro.record
             // The channel count and driver name passed in are not used; the device sample rate
             // from settings is.
             int retVal = mSimpleRecord.start(mSettings.mConfig.cur_device.sample_rate, 0);
-            if (retVal == 0)
+            if (retVal != 0)
             {
-                mIsRecording = true;
+                mIsRecording = false;
             }
             // 连接服务器
             if (mIsRecording && mTcpClient != null)

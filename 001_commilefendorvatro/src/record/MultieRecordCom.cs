@@ -40,6 +40,7 @@ namespace com.milefen.dorvatro.record
         private IniFile micConfigIni;//串口麦的id映射文件
         private IniFile mic_seatConfigIni;
         private SerialPortUtil serialPortUtil_ejing;
+        private bool isComClosed = false;//stop 关闭了串口，start 需重新打开
 
 
         public event EventHandler<AudioEventArgs> AudioBuffReceived;
@@ -57,8 +58,8 @@ namespace com.milefen.dorvatro.record
         private Dictionary<string, int> dicMic = new Dictionary<string, int>();//用于保存读取的麦
 
         /// <summary>
-        /// True when there is no second device; otherwise set on the first second-device callback,
-        /// and channel-0 audio is not forwarded until then.
+        /// True when there is no second device or it failed to start; otherwise set on the first
+        /// second-device callback, and channel-0 audio is not forwarded until then.
         /// </summary>
         private bool isData2Callback = false;//数据2 未回调，不能确定通道数组 
 		public MultieRecordCom(Settings settings)
@@ -223,9 +224,8 @@ namespace com.milefen.dorvatro.record
                     string key = txt;
                     if (!dicMic.ContainsKey(key))
                     {
-                        // Seat lookups default to -1 and then add 3, so an unmapped seat gives id
-                        // 2.
-                        dicMic.Add(key, mic_seatConfigIni.ReadInt("CONFIG", key, id)+3);
+                        // Seat lookups add 3; an unmapped seat gives -1 and is dropped below.
+                        dicMic.Add(key, mic_seatConfigIni.ReadInt("CONFIG", key, id - 3)+3);
                     }
                     id = dicMic[key];
                 }
@@ -325,9 +325,15 @@ namespace com.milefen.dorvatro.record
             {
                 if (simpleRecord2 != null)
                 {
-                    simpleRecord2.start(mSettings.mConfig.cur_device.sample_rate, mSettings.mDeviceIndexs[1]);
+                    if (simpleRecord2.start(mSettings.mConfig.cur_device.sample_rate, mSettings.mDeviceIndexs[1]) != 0)
+                        isData2Callback = true;
                 }
 			}
+            if (serialPortUtil_ejing != null && isComClosed)
+            {
+                serialPortUtil_ejing.initCom(mSettings.mConfig.cur_device.com_port_ejing, mSettings.mConfig.cur_device.com_rate);
+                isComClosed = false;
+            }
 
 			mIsRecording = true;
 			byte[] sendBuffer = Encoding.Default.GetBytes(CMD_READ);
@@ -346,6 +352,7 @@ namespace com.milefen.dorvatro.record
             if (serialPortUtil_ejing != null)
             {
                 serialPortUtil_ejing.closeCom();
+                isComClosed = true;
             }
 
             return simpleRecord.stop();

@@ -29,7 +29,7 @@ namespace com.milefen.dorvatro.record
             mBasePort = int.Parse(settings.mConfig.cur_device.com_port);
             LogUtil.Info("create host num:" + numHost);
             init();
-            recordMilefenUrl = "http://" + mMilefenCfg.address + ":" + mMilefenCfg.recordPort;
+            if (mMilefenCfg != null) recordMilefenUrl = "http://" + mMilefenCfg.address + ":" + mMilefenCfg.recordPort;
             restClient = new RestClient(recordMilefenUrl);
             gainRecvSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             startGainListen(gainRecvSocket);
@@ -260,6 +260,8 @@ namespace com.milefen.dorvatro.record
         /// </summary>
         protected override void DoDispose()
         {
+            isRunning = false;
+            gainRecvSocket.Close();
             for (int i = 0; i < mRecvSocks.Length; i++)
             {
                 try

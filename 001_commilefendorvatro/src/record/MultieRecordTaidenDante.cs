@@ -125,7 +125,10 @@ namespace com.milefen.dorvatro.record
             for (int i = 0; i < udpSenders.Length; i++)
             {
                 if (udpSenders[i] != null)
+                {
+                    if (!udpSenders[i].IsConnected()) udpSenders[i].Connect();//stop closed it
                     udpSenders[i].Send(StringHepler.String16ToByte(queryCmd));
+                }
             }
             // Sends one query right away and then starts the one-second timer.
             mTimer.Start();
@@ -180,7 +183,7 @@ namespace com.milefen.dorvatro.record
 
                 // First pass frees every channel whose microphone is no longer active, so it can
                 // be reused.
-                for (int i = 0; i < 6; i++)
+                for (int i = 0; i < 6 && i < mMicids.Length; i++)
                 {
                     if (!new_mMicids.Contains(mMicids[i]))
                     {//如果当前micID不在活动mic列表中,或者index 为0
@@ -194,7 +197,7 @@ namespace com.milefen.dorvatro.record
                 {
                     if (!mMicids.Contains(new_mMicids[i]))
                     {//排除不在活动列表中的麦克
-                        for (int j = 0; j < 6; j++)
+                        for (int j = 0; j < 6 && j < mMicids.Length; j++)
                         {//查询空余的index
                             if (mMicids[j] == 0)
                             {//bingding
@@ -214,7 +217,7 @@ namespace com.milefen.dorvatro.record
         public int stop()
         {
             // The recorder stops before the timer so no new queries go out; senders are closed but
-            // not cleared.
+            // not cleared, and start connects them again.
             mMultieRecordUnfined.stop();
             mTimer.Stop();
             for (int i = 0; i < udpSenders.Length; i++)
