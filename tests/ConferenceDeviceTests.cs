@@ -1,3 +1,4 @@
+extern alias record;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,6 +10,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
+using MultieRecordTaidenDante = record::com.milefen.dorvatro.record.MultieRecordTaidenDante;
+using Settings = record::com.milefen.dorvatro.util.Settings;
 
 namespace Dorvatro.Tests
 {
@@ -296,6 +299,93 @@ namespace Dorvatro.Tests
                 var frames = rx.WaitFrames(f => f.Count >= 50);
                 Assert.Equal(new[] { "0" }, frames.Select(f => f[1]).Distinct());
                 Assert.Equal(new[] { "http POST /api/login admin refused" }, device.Lines.Skip(1));
+            }
+        }
+
+        [Fact]
+        public void MilefenWithoutItsConfigFileStillRecords()
+        {
+            string pcm = Harness.PcmFile();
+            int port = ProgramDir.FreePorts(1);
+            using (var dir = new ProgramDir("milefen", c => c.cur_device.com_port = port.ToString()))
+            using (var device = new Device("milefen --port " + port + " --http-port " + ProgramDir.FreePorts(1) + " --pcm " + pcm))
+            using (var rx = new Receiver())
+            {
+                File.Delete(Path.Combine(dir.Dir, "milefenCfg.json"));
+                using (var capture = new Capture(dir, rx.Url, deviceId: "milefen"))
+                {
+                    Assert.Contains("started:0", capture.WaitReport("started"));
+                    rx.WaitFrames(f => f.Count(x => x[0] == "11") >= 30);
+                    Assert.True(Harness.InLoop(File.ReadAllBytes(pcm), Tail(rx.Audio(11))));
+                }
+            }
+        }
+
+        [Fact]
+        public void TaidenWithTwoChannelsBindsTheRepliedSeatsAndPollsAgainAfterARestart()
+        {
+            int replyPort = ProgramDir.FreePorts(1);
+            using (var device = new Device("taiden --reply-port " + replyPort + " --mics 5,7 --hold 1000"))
+            {
+                // stop then start on the same instance: nothing in the program does it, so the recorder is driven directly
+                var settings = new Settings();
+                settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == "taiden");
+                settings.mConfig.cur_device.channel_number = 2;
+                settings.mConfig.cur_device.com_port = replyPort.ToString();
+                settings.mDeviceIndexs = new[] { 0, 1 };
+                var mics = new ConcurrentQueue<string>();
+                var taiden = new MultieRecordTaidenDante(settings);
+                taiden.AudioBuffReceived += (sender, e) => mics.Enqueue(e.mChannelId + ":" + e.mMicId);
+                try
+                {
+                    Assert.Equal(0, taiden.start(2, ""));
+                    var seen = Harness.WaitFor(() => mics.ToList(), m => m.Contains("0:5") && m.Contains("1:7"), 10);
+                    Assert.Contains("0:5", seen);
+                    Assert.Contains("1:7", seen);
+                    taiden.stop();
+                    Thread.Sleep(500);
+                    Func<int> queries = () => device.Lines.Count(l => l == "udp EAE80201ED");
+                    int before = queries();
+                    Assert.Equal(0, taiden.start(2, ""));
+                    Assert.InRange(Harness.WaitFor(queries, n => n >= before + 2, 5), before + 2, before + 4);
+                }
+                finally
+                {
+                    taiden.Dispose();
+                }
+            }
+        }
+
+        [Fact]
+        public void MultiDeviceWithAnUnmatchedSubSettingReportsAFailedStart()
+        {
+            using (var dir = new ProgramDir("yuanpan", c => { c.cur_device.record_type = "multi_no_status"; c.cur_device.channel_number = 4; }))
+            using (var rx = new Receiver())
+            using (var capture = new Capture(dir, rx.Url, deviceId: "yuanpan"))
+            {
+                Assert.Contains("started:100001", capture.WaitReport("started"));
+            }
+        }
+
+        [Fact]
+        public void StopClosesTheSeparationInputDumps()
+        {
+            using (var dir = new ProgramDir("m-audio", c => { c.open_wct = true; c.save_pcm = true; }))
+            using (var rx = new Receiver())
+            using (var capture = new Capture(dir, rx.Url, deviceId: "m-audio"))
+            {
+                Func<string> openFiles = () =>
+                {
+                    var ls = ProgramDir.Run("ls", "-l /proc/" + capture.Process.Id + "/fd");
+                    string text = ls.StandardOutput.ReadToEnd();
+                    ls.WaitForExit();
+                    return text;
+                };
+                rx.WaitFrames(f => f.Count >= 5);
+                Assert.Contains("_wctPre_", openFiles());
+                Capture.Command(dir, "{\"action\":\"stop\"}");
+                Assert.DoesNotContain("_wctPre_", Harness.WaitFor(openFiles, text => !text.Contains("_wctPre_"), 5));
+                Assert.False(capture.Process.HasExited);
             }
         }
     }
