@@ -1,3 +1,4 @@
+extern alias record;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -9,6 +10,8 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
+using MultieRecordBoschCCS1000D = record::com.milefen.dorvatro.record.MultieRecordBoschCCS1000D;
+using Settings = record::com.milefen.dorvatro.util.Settings;
 
 namespace Dorvatro.Tests
 {
@@ -154,6 +157,47 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
+        public void Qituo2DeviceHangingUpLeavesTheProgramIdle()
+        {
+            int port = ProgramDir.FreePorts(1);
+            using (var dir = new ProgramDir("qituo2", c => c.cur_device.com_port = port.ToString()))
+            using (var rx = new Receiver())
+            using (var capture = new Capture(dir, rx.Url, deviceId: "qituo2"))
+            {
+                using (var device = new Device("qituo2 --port " + port + " --mics 21,22,23,24"))
+                {
+                    rx.WaitFrames(f => f.Count(x => x[0] == "3" && x[1] == "24") >= 10);
+                } // the device's process ends: its connection closes while recording is on
+                Thread.Sleep(500);
+                TimeSpan before = capture.Process.TotalProcessorTime;
+                Thread.Sleep(3000);
+                Assert.InRange((capture.Process.TotalProcessorTime - before).TotalSeconds, 0, 1.0);
+            }
+        }
+
+        [Fact]
+        public void Qituo2WithItsPortTakenKeepsRunning()
+        {
+            int port = ProgramDir.FreePorts(1);
+            var taken = new TcpListener(IPAddress.Any, port);
+            taken.Start();
+            try
+            {
+                using (var dir = new ProgramDir("qituo2", c => c.cur_device.com_port = port.ToString()))
+                using (var rx = new Receiver())
+                using (var capture = new Capture(dir, rx.Url, deviceId: "qituo2"))
+                {
+                    Assert.Contains("started:0", capture.WaitReport("started"));
+                    Assert.False(capture.Process.WaitForExit(3000));
+                }
+            }
+            finally
+            {
+                taken.Stop();
+            }
+        }
+
+        [Fact]
         public void MilefenGivesTwelveChannelsAndItsGainPortReachesTheDeviceApi()
         {
             string even = Harness.PcmFile(), odd = Tone(16000, 500, 5000);
@@ -285,6 +329,42 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
+        public void BoschCcs1000DReachedOnlyAfterTheStartStillGetsItsSpeakers()
+        {
+            int port = ProgramDir.FreePorts(1);
+            using (var dir = new ProgramDir("boschCCS1000D", c => c.cur_device.conference_host_ip = "127.0.0.1:" + port))
+            using (var rx = new Receiver())
+            using (var capture = new Capture(dir, rx.Url, deviceId: "boschCCS1000D"))
+            {
+                Assert.Contains("started:0", capture.WaitReport("started"));
+                using (var device = new Device("boschCCS1000D --port " + port + " --mics 7"))
+                {
+                    Assert.NotEmpty(rx.WaitFrames(f => f.Any(x => x[1] == "7")));
+                }
+            }
+        }
+
+        [Fact]
+        public void BoschCcs1000DDisposedStopsPolling()
+        {
+            int port = ProgramDir.FreePorts(1);
+            using (var device = new Device("boschCCS1000D --port " + port + " --mics 7"))
+            {
+                var settings = new Settings();
+                settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == "boschCCS1000D");
+                settings.mConfig.cur_device.conference_host_ip = "127.0.0.1:" + port;
+                var recorder = new MultieRecordBoschCCS1000D(settings);
+                Func<List<string>, int> polls = lines => lines.Count(l => l.StartsWith("http GET /api/speakers"));
+                int seen = polls(device.Wait("http GET /api/speakers"));
+                Harness.WaitFor(() => device.Lines, l => polls(l) > seen, 5);
+                recorder.Dispose(); // just after a poll, the next tick is a second away
+                Assert.Contains("http POST /api/logout ok", device.Wait("http POST /api/logout ok", 5));
+                Thread.Sleep(2500);
+                Assert.Equal("http POST /api/logout ok", device.Lines.Last());
+            }
+        }
+
+        [Fact]
         public void BoschCcs1000DRefusingTheLoginLeavesTheMicIdAtZero()
         {
             int port = ProgramDir.FreePorts(1);
@@ -295,7 +375,7 @@ namespace Dorvatro.Tests
             {
                 var frames = rx.WaitFrames(f => f.Count >= 50);
                 Assert.Equal(new[] { "0" }, frames.Select(f => f[1]).Distinct());
-                Assert.Equal(new[] { "http POST /api/login admin refused" }, device.Lines.Skip(1));
+                Assert.Equal(new[] { "http POST /api/login admin refused" }, device.Lines.Skip(1).Distinct());
             }
         }
     }

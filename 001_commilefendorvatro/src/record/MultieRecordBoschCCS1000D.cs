@@ -64,16 +64,13 @@ namespace com.milefen.dorvatro.record
                 }
                 else
                 {
-                    // Polling starts only if the first login returns a sid; if it fails, seats are
-                    // never updated and blocks keep mic id 0.
-                    bool result = login(user);
-                    if (result)
-                    {
-                        mTimer = new System.Timers.Timer();
-                        mTimer.Interval = 1000;
-                        mTimer.Elapsed += new ElapsedEventHandler(mTimer_Elapsed);
-                        mTimer.Start();
-                    }
+                    // Polling starts even if the first login fails: every tick logs in again, so a
+                    // controller that is unreachable at first is picked up once it answers.
+                    login(user);
+                    mTimer = new System.Timers.Timer();
+                    mTimer.Interval = 1000;
+                    mTimer.Elapsed += new ElapsedEventHandler(mTimer_Elapsed);
+                    mTimer.Start();
                 }
             }
         }
@@ -83,9 +80,7 @@ namespace com.milefen.dorvatro.record
 
             sid = "";
             String url = String.Format("http://{0}/api/login", mSettings.mConfig.cur_device.conference_host_ip);
-            // The credentials are joined into the JSON by hand, so a quote or backslash in them
-            // makes the body invalid.
-            String content = "{\"override\":true,\"username\":\"" + user.username + "\",\"password\":\"" + user.password + "\"}";
+            String content = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { @override = true, username = user.username, password = user.password });
 
             LogUtil.Debug("bosch CSS 1000D login url :" + url);
 
@@ -132,6 +127,7 @@ namespace com.milefen.dorvatro.record
                 {
                     LogUtil.Error("bosch ccs 1000D login fail !", new Exception());
                 }
+                httpWebResponse.Close();
             }
             catch (Exception e)
             {
@@ -259,9 +255,9 @@ namespace com.milefen.dorvatro.record
 
             mIsRecording = true;
             int result = simpleRecord.start(mSettings.mConfig.cur_device.sample_rate, 0);
-            if (result == 0)
+            if (result != 0)
             {
-                mIsRecording = true;
+                mIsRecording = false;
             }
             return result;
         }
@@ -301,7 +297,9 @@ namespace com.milefen.dorvatro.record
 
         public void Dispose()
         {
-            // Dispose only logs out; it does not stop the poll timer.
+            // The poll timer is stopped first, so no later tick logs in again after the logout.
+            if (mTimer != null)
+                mTimer.Dispose();
             logout();
         }
 

@@ -50,9 +50,9 @@ namespace com.milefen.dorvatro.record
             String packageOneHex = ConverterHelper.byteToHexStr(data.mData);
 
             stringBuilder.Append(packageOneHex);
-            // The check is for exactly 20, so if chunks push the buffer past 20 it never matches
-            // and is never cleared.
-            if (stringBuilder.Length == 20)
+            // Once 20 characters or more are gathered the buffer is parsed and cleared, so chunks
+            // that push it past 20, or a stray byte, cost one message and not all later ones.
+            if (stringBuilder.Length >= 20)
             {
                 String content = stringBuilder.ToString();
                 LogUtil.Info("receive data:" + content);
@@ -128,9 +128,9 @@ namespace com.milefen.dorvatro.record
         {
             mIsRecording = true;
             int result = mSimpleRecord.start(mSettings.mConfig.cur_device.sample_rate, 0);
-            if (result == 0)
+            if (result != 0)
             {
-                mIsRecording = true;
+                mIsRecording = false;
             }
             return result;
         }
@@ -143,8 +143,6 @@ namespace com.milefen.dorvatro.record
         public int stop()
         {
             mIsRecording = false;
-
-            serialPortUtil.closeCom();
 
             return mSimpleRecord.stop();
         }
@@ -162,7 +160,7 @@ namespace com.milefen.dorvatro.record
 
         public void Dispose()
         {
-
+            serialPortUtil.closeCom();
         }
 
     }

@@ -94,25 +94,32 @@ namespace com.milefen.dorvatro.record
 
         private void listenThread(object param)
         {
-            mServerSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // 允许地点复用
-            mServerSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            
-            IPEndPoint endPoint = new IPEndPoint(IPAddress.Any, (int)param);
-            mServerSock.Bind(endPoint);
-            LogUtil.Info("Bind port ok：" + param);
-            mServerSock.Listen(1);
-
-
-            while (true)
+            try
             {
-                LogUtil.Info("start accept");
-                Socket cSock = mServerSock.Accept();
-                LogUtil.Info("accept new: " + cSock.RemoteEndPoint);
-                closeSock(ref mClientSock);
-                mClientSock = cSock;
-                // 启动线程读取数据 异步
-                ThreadPool.QueueUserWorkItem(new WaitCallback(receiveThread), cSock);
+                mServerSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                // 允许地点复用
+                mServerSock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Any, (int)param);
+                mServerSock.Bind(endPoint);
+                LogUtil.Info("Bind port ok：" + param);
+                mServerSock.Listen(1);
+
+
+                while (true)
+                {
+                    LogUtil.Info("start accept");
+                    Socket cSock = mServerSock.Accept();
+                    LogUtil.Info("accept new: " + cSock.RemoteEndPoint);
+                    closeSock(ref mClientSock);
+                    mClientSock = cSock;
+                    // 启动线程读取数据 异步
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(receiveThread), cSock);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Error("listenThread error", ex);
             }
 
         }
@@ -151,6 +158,12 @@ namespace com.milefen.dorvatro.record
                     if (receiveNumber > 0)
                     {
                         Append(buffer, receiveNumber, 0);
+                    }
+                    else
+                    {
+                        // 设备已关闭连接
+                        closeSock(ref cSock);
+                        return;
                     }
                 }
                 catch (Exception ex)

@@ -18,10 +18,12 @@ namespace com.milefen.dorvatro.util
                 request.Timeout = 3000;  //设置超时时间
                 request.ContinueTimeout = 3000;  //设置超时时间
                 request.ReadWriteTimeout = 3000;  //设置超时时间
-                HttpWebResponse respone = (HttpWebResponse)request.GetResponse();
-                if (respone.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse respone = (HttpWebResponse)request.GetResponse())
                 {
-                    return true;
+                    if (respone.StatusCode == HttpStatusCode.OK)
+                    {
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -45,14 +47,17 @@ namespace com.milefen.dorvatro.util
                 Stream writer = request.GetRequestStream();
                 writer.Write(payload, 0, payload.Length);
                 writer.Close();
-                HttpWebResponse respone = (HttpWebResponse)request.GetResponse();
-                if (respone.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse respone = (HttpWebResponse)request.GetResponse())
                 {
-                    LogUtil.Info("post request ok!");
-                }
-                else
-                {
-                    LogUtil.Error("post request fail!");
+                    if (respone.StatusCode == HttpStatusCode.OK)
+                    {
+                        LogUtil.Info("post request ok!");
+                        return true;
+                    }
+                    else
+                    {
+                        LogUtil.Error("post request fail!");
+                    }
                 }
             }
             catch (Exception ex)
