@@ -168,10 +168,16 @@ namespace Dorvatro.Tests
                 {
                     rx.WaitFrames(f => f.Count(x => x[0] == "3" && x[1] == "24") >= 10);
                 } // the device's process ends: its connection closes while recording is on
+                // its CPU seconds (utime + stime, in ticks of 1/100 s), as Mono gives none for another process
+                Func<double> cpu = () =>
+                {
+                    string[] stat = File.ReadAllText("/proc/" + capture.Process.Id + "/stat").Split(')')[1].Split(' ');
+                    return (double.Parse(stat[12]) + double.Parse(stat[13])) / 100;
+                };
                 Thread.Sleep(500);
-                TimeSpan before = capture.Process.TotalProcessorTime;
+                double before = cpu();
                 Thread.Sleep(3000);
-                Assert.InRange((capture.Process.TotalProcessorTime - before).TotalSeconds, 0, 1.0);
+                Assert.InRange(cpu() - before, 0, 1.0);
             }
         }
 
@@ -339,7 +345,7 @@ namespace Dorvatro.Tests
                 Assert.Contains("started:0", capture.WaitReport("started"));
                 using (var device = new Device("boschCCS1000D --port " + port + " --mics 7"))
                 {
-                    Assert.NotEmpty(rx.WaitFrames(f => f.Any(x => x[1] == "7")));
+                    Assert.Contains(rx.WaitFrames(f => f.Any(x => x[1] == "7")), x => x[1] == "7");
                 }
             }
         }
