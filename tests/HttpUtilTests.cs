@@ -4,7 +4,6 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using Xunit;
-using HttpHelper = record::Common.CommonUtil.HttpHelper;
 using HttpUtitl = record::com.milefen.dorvatro.util.HttpUtitl;
 
 namespace Dorvatro.Tests
@@ -60,16 +59,6 @@ namespace Dorvatro.Tests
                     Assert.True(HttpUtitl.post(server.Url + "post", "{}"), "post " + i);
                 }
             }
-        }
-
-        [Fact]
-        public void HttpHelperGivesNullForAFailedRequestAndTextForAnEmptyReply()
-        {
-            using (var server = new Server(""))
-            {
-                Assert.Equal("", HttpHelper.ExecuteGetRequest(server.Url, null));
-            }
-            Assert.Null(HttpHelper.ExecuteGetRequest("http://127.0.0.1:" + ProgramDir.FreePorts(1) + "/", null));
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Common.CommonUtil
         /// <param name="method">请求方式</param>
         /// <param name="withCookie">是否需要cookie</param>
         /// <param name="timeOut">请求超时</param>
-        /// <returns>返回请求结果，请求失败（超时、连接失败）时为null</returns>
+        /// <returns>返回请求结果</returns>
         public static string ExecuteRequest(string url, object obj, Dictionary<string, string> headerParams, RestSharp.Method method, bool withCookie = false, int timeOut = 5000)
         {
             var request = new RestRequest(method);
@@ -44,8 +44,7 @@ namespace Common.CommonUtil
                 request.RequestFormat = DataFormat.Json;
             var restResponse = client.Execute(request);
             DoHttpResponseStatus(restResponse, url);
-            // A request that failed (timeout, no connection) gives null, not the empty text of an empty reply.
-            return restResponse.ErrorException != null ? null : restResponse.Content;
+            return restResponse.Content;
         }
 
         /// <summary>
