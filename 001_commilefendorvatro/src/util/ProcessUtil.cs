@@ -28,7 +28,7 @@ namespace com.milefen.dorvatro.util
                 {
                     Process process = proArray[i];
                     // Matches any process whose exe has the same file name, from any folder.
-                    if (getProcName(process).EndsWith(curProcName))
+                    if (System.IO.Path.GetFileName(getProcName(process)) == curProcName)
                     {
                         if (process.Id != curProcId)
                         {

@@ -61,7 +61,7 @@ namespace com.milefen.dorvatro.util
         /// <returns></returns>
         public bool checkArgs(string[] args)
         {
-            if (args == null || args.Length < 3)    //确保最少会有pid，requestMode，dataUrl这几个参数传进来，这里作为底线，必须传pid,和传输Url
+            if (args == null || args.Length < 13)    //确保最少会有pid，requestMode，dataUrl这几个参数传进来，这里作为底线，必须传pid,和传输Url
             {
                 LogUtil.Info("Invalid param, xxx.exe form_type data_url");
                 return false;
@@ -82,6 +82,7 @@ namespace com.milefen.dorvatro.util
                 mAue = args[6];
 
                 DeviceConfig device = findDevice(mDeviceId);
+                if (device == null) return false;
                 SetCurDevice(device);   //更新mConfig中的cur_deice
 
                 string deviceIndexsTemp = args[7];            //设备编号，比如0,1 or null

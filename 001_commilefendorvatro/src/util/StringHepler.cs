@@ -41,9 +41,9 @@ namespace com.milefen.dorvatro.util
             }
             catch (Exception )
             {
+                bytes = null;
             }
-            // Returns null on null input or bad hex, and a part-filled array if parsing fails
-            // midway.
+            // Returns null on null input or bad hex, also when parsing fails midway.
             return bytes;
         }
         /// <summary>
@@ -106,8 +106,9 @@ namespace com.milefen.dorvatro.util
                 serializer.Serialize(obj, _strBuilder);
                 _resString = _strBuilder.ToString();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogUtil.Error("object to json error!", ex);
             }
             return _resString;
 
@@ -130,8 +131,9 @@ namespace com.milefen.dorvatro.util
                 _resString = _strBuilder.ToString();
                 _resBytes = Encoding.UTF8.GetBytes(_resString);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogUtil.Error("object to json bytes error!", ex);
             }
             return _resBytes;
         }

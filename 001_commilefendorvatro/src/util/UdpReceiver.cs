@@ -94,6 +94,7 @@ namespace com.milefen.dorvatro.util
             catch (Exception ex)
             {
                 LogUtil.log.Debug(ex.ToString());
+                if (mUpd != null) mUpd.Close();
             }
             finally
             {
@@ -107,9 +108,9 @@ namespace com.milefen.dorvatro.util
         {
             try
             {
-                // The client is not connected to a remote host, so this Send has no destination;
+                // The client is not connected to a remote host, so this Send names the server;
                 // errors are logged and -1 returned.
-                return mUpd.Send(data, data.Length);
+                return mUpd.Send(data, data.Length, _serverIp, _serverPort);
             }
             catch (Exception ex)
             {

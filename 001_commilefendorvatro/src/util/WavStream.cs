@@ -21,9 +21,8 @@ namespace com.milefen.dorvatro.util
         public WavStream(string fileName, bool isAppend)
         {
             this.fileName= fileName;
-            // Path.GetDirectoryName is empty for a bare file name, so a file name needs a folder
-            // part here.
-            if (!Directory.Exists(Path.GetDirectoryName(this.fileName))) Directory.CreateDirectory(Path.GetDirectoryName(this.fileName));
+            // Path.GetDirectoryName is empty for a bare file name, which needs no folder.
+            if (Path.GetDirectoryName(this.fileName) != "" && !Directory.Exists(Path.GetDirectoryName(this.fileName))) Directory.CreateDirectory(Path.GetDirectoryName(this.fileName));
             if (isAppend)
             {
                 fs = File.Open(fileName, FileMode.Append);

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using com.milefen.dorvatro.record.util.buffer;
 using System.Net;
 using System.Net.Sockets;
@@ -85,12 +86,23 @@ namespace com.milefen.dorvatro.util
         }
         private void OnConnectRequest(IAsyncResult ar)
         {
-            // Runs on an I/O thread once per accepted client; each later client overwrites _client
-            // and the previous one is no longer tracked.
+            // Runs on an I/O thread once per accepted client; each client is served through its own
+            // socket, and _client holds the latest one.
             _server = (Socket)ar.AsyncState;
-            _client = _server.EndAccept(ar);
+            Socket client;
+            try
+            {
+                client = _server.EndAccept(ar);
+            }
+            catch (Exception ee)
+            {
+                // Dispose closed the listener while an accept was pending.
+                LogUtil.log.Debug("TcpSender accept err: " + ee.Message);
+                return;
+            }
+            _client = client;
             _mConnect = true;
-            LogUtil.log.Debug(_client.RemoteEndPoint + " connect ok! ");
+            LogUtil.log.Debug(client.RemoteEndPoint + " connect ok! ");
             String strRes = "connect_ok";
             // This buffer is reused for receiving, so each read takes at most 10 bytes, the length
             // of "connect_ok".
@@ -98,7 +110,7 @@ namespace com.milefen.dorvatro.util
             // Accept is re-armed before the receive loop starts, because the loop blocks this
             // thread until the client leaves.
             _server.BeginAccept(OnConnectRequest, _server);  //继续接收连接
-            string strEP = _client.RemoteEndPoint.ToString();
+            string strEP = client.RemoteEndPoint.ToString();
 
 
             //开启一个死循环，用于接收数据
@@ -106,22 +118,27 @@ namespace com.milefen.dorvatro.util
             {
                 try
                 {
-                    if (!_client.Connected)
+                    if (!client.Connected)
                     {
                         _mConnect = false;
                         LogUtil.log.Debug(strEP + " disconnect ");
                         break;
                     }
 
-                    // A return of 0 means the peer closed; that case is not tested here and the
-                    // loop goes on while Connected stays true.
-                    int recv = _client.Receive(data);//连接为空时此函数会阻塞，直到接收到数据为止，返回字节数
+                    // A return of 0 means the peer closed, which ends the loop like "stop".
+                    int recv = client.Receive(data);//连接为空时此函数会阻塞，直到接收到数据为止，返回字节数
+                    if (recv == 0)
+                    {
+                        _mConnect = false;
+                        LogUtil.log.Debug(strEP + " disconnect ");
+                        break;
+                    }
 
                     //将收到的数据转化为string类型
                     string stringData = Encoding.UTF8.GetString(data, 0, recv);
                     //触发收到数据的回调函数
                     if (ClientCallBack != null)
-                        ClientCallBack(this, new ReceiveDataArgs(data, strEP));
+                        ClientCallBack(this, new ReceiveDataArgs(data.Take(recv).ToArray(), strEP));
                     //如果收到客户端dis关闭的消息则服务器停止接收数据
                     if (stringData == "stop")
                     {

@@ -101,6 +101,7 @@ namespace com.milefen.dorvatro.record.util
         }
         public void Close()
         {
+            listening = false;
             if (_client != null)
             {
                 _client.Close();
@@ -120,8 +121,8 @@ namespace com.milefen.dorvatro.record.util
                 {
                     try
                     {
-                        // Receive blocks until a datagram arrives. Close makes it throw, and the
-                        // inner catch logs that and loops again while listening is still true.
+                        // Receive blocks until a datagram arrives. Close clears listening and makes it
+                        // throw, so the inner catch logs that and the loop ends.
                         ReceiveBuffer = _client.Receive(ref _multicast);
                         // Any datagram that is not exactly 324 bytes is dropped, so the mic id and
                         // audio offsets below always fall inside the packet.

@@ -159,9 +159,8 @@ namespace com.milefen.dorvatro.record.util.buffer
         /// </summary>
         public byte[] readBuffer(int offset, int count)
         {
-            // Returns null when the range does not fit. The first test compares against DataCount
-            // + offset, not the end of the data.
-            if (GetDataCount() + offset < count || Buffer.Length - offset < count)
+            // Returns null when the range does not fit in the valid data from offset.
+            if (GetDataCount() - offset < count || Buffer.Length - offset < count)
             {
                 return null;
             }
@@ -177,9 +176,8 @@ namespace com.milefen.dorvatro.record.util.buffer
                     byte[] newBuffer = new byte[lenNew];
                     Array.Copy(Buffer, offset, newBuffer, 0, lenNew);
                     Buffer = newBuffer;
-                    // DataCount becomes the remaining capacity from offset, not the remaining
-                    // valid data.
-                    DataCount = lenNew;
+                    // DataCount becomes the valid data left after offset.
+                    DataCount -= offset;
                 }
                 return data;
             }

@@ -12,7 +12,7 @@ namespace com.milefen.dorvatro.record.util.buffer
         public event EventHandler<BufferDequeueArgs> QueueCallBack;
 
         /// <summary>
-        /// A plain Queue is written by AppendData callers and read by the pool thread with no lock.
+        /// A plain Queue written by AppendData callers and read by the pool thread, under a lock on itself.
         /// </summary>
         private readonly Queue<AudioBuffer> _queueBuffer;
 
@@ -33,9 +33,12 @@ namespace com.milefen.dorvatro.record.util.buffer
             if (_queueBuffer == null) return -1;
             // When full, the whole backlog is discarded rather than only the oldest entry, e.g.
             // 45000 pending buffers drop to 1.
-            if (_queueBuffer.Count >= _maxSize)
-                _queueBuffer.Clear();
-            _queueBuffer.Enqueue(new AudioBuffer(mid, buffer));
+            lock (_queueBuffer)
+            {
+                if (_queueBuffer.Count >= _maxSize)
+                    _queueBuffer.Clear();
+                _queueBuffer.Enqueue(new AudioBuffer(mid, buffer));
+            }
             return 0;
         }
 
@@ -44,8 +47,12 @@ namespace com.milefen.dorvatro.record.util.buffer
             while (_running)
             {
                 // Spins without sleeping while the queue is empty, which keeps a core busy.
-                if (_queueBuffer.Count <= 0) continue;
-                var buffer = _queueBuffer.Dequeue();
+                AudioBuffer buffer;
+                lock (_queueBuffer)
+                {
+                    if (_queueBuffer.Count <= 0) continue;
+                    buffer = _queueBuffer.Dequeue();
+                }
                 // Handlers run on the pool thread one at a time, with about 1 ms between items.
                 if (QueueCallBack != null) QueueCallBack(this, new BufferDequeueArgs(buffer));
                 Thread.Sleep(1);
@@ -58,7 +65,7 @@ namespace com.milefen.dorvatro.record.util.buffer
             _running = false;
             if (_queueBuffer != null)
             {
-                _queueBuffer.Clear();
+                lock (_queueBuffer) _queueBuffer.Clear();
             }
         }
     }

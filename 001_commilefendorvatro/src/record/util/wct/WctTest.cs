@@ -50,16 +50,16 @@ namespace com.milefen.dorvatro.record.util.wct
                 if (mWctController.mInited)
                 {
                     Thread.Sleep(1);
+                    finishAll = true;
                     for (var i = 0; i < nCount; i++)
                     {
-                        // One shared offset is used for all files; once the first file that is too
-                        // short is reached, the files after it are skipped for this pass and the
-                        // offset stops advancing.
+                        // One shared offset is used for all files; a file that is too short is
+                        // skipped, and the offset advances until every file is done.
                         if ((nAlreadyWriteBytes) >= files[i].Length)
                         {
-                            finishAll = true;
-                            break;
+                            continue;
                         }
+                        finishAll = false;
 
                         // Each chunk reopens the file. A short final read still returns 1280
                         // bytes, with the tail left as zeros.

@@ -66,25 +66,25 @@ namespace com.milefen.dorvatro.record.util.net.TCP
         {
             while (true)
             {
-                // A fresh buffer is allocated each pass because the array is handed to the event.
-                // Its length is _bufferSize, not the bytes received, and the count rec is not
-                // passed on.
+                // A fresh buffer is allocated each pass because the array is handed to the event,
+                // cut to the rec bytes received.
                 byte[] buffer = new byte[_bufferSize];
                 try
                 {
                     int rec = _newclient.Receive(buffer);
-                    // A return of 0 means the peer has closed. The loop sleeps and retries rather
-                    // than exiting.
+                    // A return of 0 means the peer has closed, which ends the loop.
                     if (rec <= 0)
                     {
-                        Thread.Sleep(1);
-                        continue;
+                        break;
                     }
+                    Array.Resize(ref buffer, rec);
                     if (ReceiverCallBack != null)
                         ReceiverCallBack(this, new ReceiveDataArgs(buffer, _ip));
                 }
                 catch (Exception)
                 {
+                    // Stop closed the socket or the connection dropped.
+                    if (!_newclient.Connected) break;
                 }
             }
         }
