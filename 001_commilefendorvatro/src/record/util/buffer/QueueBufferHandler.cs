@@ -46,13 +46,13 @@ namespace com.milefen.dorvatro.record.util.buffer
         {
             while (_running)
             {
-                // Spins without sleeping while the queue is empty, which keeps a core busy.
-                AudioBuffer buffer;
+                AudioBuffer buffer = null;
                 lock (_queueBuffer)
                 {
-                    if (_queueBuffer.Count <= 0) continue;
-                    buffer = _queueBuffer.Dequeue();
+                    if (_queueBuffer.Count > 0) buffer = _queueBuffer.Dequeue();
                 }
+                // Sleeps 1 ms while the queue is empty rather than keeping a core busy.
+                if (buffer == null) { Thread.Sleep(1); continue; }
                 // Handlers run on the pool thread one at a time, with about 1 ms between items.
                 if (QueueCallBack != null) QueueCallBack(this, new BufferDequeueArgs(buffer));
                 Thread.Sleep(1);

@@ -81,10 +81,10 @@ namespace com.milefen.dorvatro.record.util.net.TCP
                     if (ReceiverCallBack != null)
                         ReceiverCallBack(this, new ReceiveDataArgs(buffer, _ip));
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     // Stop closed the socket or the connection dropped.
-                    if (!_newclient.Connected) break;
+                    if (e is SocketException || e is ObjectDisposedException) break;
                 }
             }
         }
