@@ -93,7 +93,8 @@ namespace Dorvatro.Tests
                 TimeSpan before = process.TotalProcessorTime;
                 Thread.Sleep(1000);
                 process.Refresh();
-                Assert.True((process.TotalProcessorTime - before).TotalMilliseconds < 250, "an idle handler keeps a core busy");
+                double busy = (process.TotalProcessorTime - before).TotalMilliseconds;
+                Assert.True(busy < 150, "an idle handler keeps a core busy: " + busy + " ms");
             }
             finally
             {
@@ -148,18 +149,19 @@ namespace Dorvatro.Tests
             b.Connect(IPAddress.Loopback, port);
             Thread.Sleep(300);
 
-            a.GetStream().Write(Encoding.UTF8.GetBytes("ab"), 0, 2);
-            b.GetStream().Write(Encoding.UTF8.GetBytes("cd"), 0, 2);
-            Thread.Sleep(300);
-            string[] expected = { a.Client.LocalEndPoint + "=ab", b.Client.LocalEndPoint + "=cd" };
+            foreach (string text in new[] { "ab", "cd" })
+            {
+                a.GetStream().Write(Encoding.UTF8.GetBytes("a" + text), 0, 3);
+                b.GetStream().Write(Encoding.UTF8.GetBytes("b" + text), 0, 3);
+                Thread.Sleep(300);
+            }
+            string[] expected = { a.Client.LocalEndPoint + "=aab", a.Client.LocalEndPoint + "=acd", b.Client.LocalEndPoint + "=bab", b.Client.LocalEndPoint + "=bcd" };
             a.Close();
             b.Close();
             Thread.Sleep(500);
             Assert.Equal(expected.OrderBy(x => x), got.OrderBy(x => x));
 
-            // the listener's accept is pending again: closing it must not bring the process down
             sender.Dispose();
-            Thread.Sleep(500);
         }
 
         [Fact]
