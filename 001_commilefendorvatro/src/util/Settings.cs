@@ -61,7 +61,7 @@ namespace com.milefen.dorvatro.util
         /// <returns></returns>
         public bool checkArgs(string[] args)
         {
-            if (args == null || args.Length < 13)    //确保最少会有pid，requestMode，dataUrl这几个参数传进来，这里作为底线，必须传pid,和传输Url
+            if (args == null || args.Length < 3)    //确保最少会有pid，requestMode，dataUrl这几个参数传进来，这里作为底线，必须传pid,和传输Url
             {
                 LogUtil.Info("Invalid param, xxx.exe form_type data_url");
                 return false;
