@@ -82,6 +82,7 @@ namespace com.milefen.dorvatro.util
                 mAue = args[6];
 
                 DeviceConfig device = findDevice(mDeviceId);
+                if (device == null) return false;
                 SetCurDevice(device);   //更新mConfig中的cur_deice
 
                 string deviceIndexsTemp = args[7];            //设备编号，比如0,1 or null
