@@ -40,7 +40,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void BufferManager_ReadsOnlyValidData()
+        public void BufferManagerReadsOnlyValidData()
         {
             var buffer = new BufferManager(200000);
             buffer.WriteBuffer(new byte[10]);
@@ -52,14 +52,14 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void StringHepler_BadHexGivesNull()
+        public void StringHeplerBadHexGivesNull()
         {
             Assert.Equal(new byte[] { 0x0A, 0x1F }, StringHepler.String16ToByte("0A 1F"));
             Assert.Null(StringHepler.String16ToByte("0AZZ1F"));
         }
 
         [Fact]
-        public void WavStream_BareFileName()
+        public void WavStreamBareFileName()
         {
             string cwd = Environment.CurrentDirectory;
             string dir = Path.Combine(Path.GetTempPath(), "dorvatro-wav-" + Guid.NewGuid().ToString("N").Substring(0, 6));
@@ -79,7 +79,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void QueueBufferHandler_IdleWithoutBusyCore()
+        public void QueueBufferHandlerIdleWithoutBusyCore()
         {
             var handler = new QueueBufferHandler(100);
             var got = new ConcurrentQueue<int>();
@@ -103,7 +103,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void UdpReceiver_SendReachesServer()
+        public void UdpReceiverSendReachesServer()
         {
             using (var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             {
@@ -124,7 +124,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void MultiCastReceiverNew_CloseEndsLoop()
+        public void MultiCastReceiverNewCloseEndsLoop()
         {
             int busy = BusyPoolThreads();
             int port = ProgramDir.FreePorts(1);
@@ -135,7 +135,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void TcpSender_EachClientGetsItsOwnBytesOnce()
+        public void TcpSenderEachClientGetsItsOwnBytesOnce()
         {
             int port = ProgramDir.FreePorts(1);
             var sender = new TcpSender("127.0.0.1", port);
@@ -165,7 +165,7 @@ namespace Dorvatro.Tests
         }
 
         [Fact]
-        public void TcpReceiver_PassesReceivedBytesAndEndsWhenClosed()
+        public void TcpReceiverPassesReceivedBytesAndEndsWhenClosed()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
