@@ -2,9 +2,11 @@
  * InnerRecord), built as lib/libAComeAduioCapture.so. AComeOpenDevice opens the default device;
  * after AComeStartCapture the callback gets 10 ms chunks of 16-bit integer PCM in the requested format
  * (sample rate, channels; the pcmsrc.h source in every channel) on a thread of its own, until
- * AComeStopCapture. Only 16-bit integer formats are accepted (else -1). AGetDefaultDeviceId writes the
- * default device's id: the environment variable DORVATRO_ACOME_DEVICE_ID, read at each call, else a
- * fixed id, so a run can change it to simulate a new default device. */
+ * AComeStopCapture (none once a source played once has ended). Only 16-bit integer formats are
+ * accepted (else -1); with DORVATRO_ACOME_START_FAIL set every start fails (-1), as a device that
+ * won't open. AGetDefaultDeviceId writes the default device's id: the environment variable
+ * DORVATRO_ACOME_DEVICE_ID, read at each call, else a fixed id, so a run can change it to simulate a
+ * new default device. */
 #include "pcmsrc.h"
 
 typedef struct {
@@ -44,7 +46,8 @@ static void *run(void *arg)
         next_tick(&t, 10000000L);
         if (!d->running)
             break;
-        pcm_read(&src, mono, frames);
+        if (!pcm_read(&src, mono, frames))
+            continue;
         for (i = 0; i < frames; i++)
             for (c = 0; c < d->channels; c++)
                 buf[i * d->channels + c] = mono[i];
@@ -89,7 +92,8 @@ int AComeOpenDevice(void **inst, const char *deviceId)
 int AComeStartCapture(void *inst, const AComePcmFormat *fmt, acome_cb cb, void *user)
 {
     dev *d = inst;
-    if (!d || !fmt || !cb || d->running || fmt->eSampleType != 0 || fmt->wBits != 16)
+    if (!d || !fmt || !cb || d->running || fmt->eSampleType != 0 || fmt->wBits != 16
+        || getenv("DORVATRO_ACOME_START_FAIL"))
         return -1;
     d->cb = cb;
     d->user = user;

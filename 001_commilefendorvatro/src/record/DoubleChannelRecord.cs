@@ -45,6 +45,8 @@ namespace com.milefen.dorvatro.record
             }
             int startRet = LorriroRecordDll.startRecordV2(mInstance);
             LogUtil.Info("simple start ret=" + startRet.ToString() + " deviceId=" + deviceId.ToString());
+            mIsRecording = 0 == startRet;
+            if (!mIsRecording) LorriroRecordDll.uninitRecordV2(mInstance);
             return startRet;
         }
         /// <summary>
@@ -128,7 +130,8 @@ namespace com.milefen.dorvatro.record
         }
         public void Dispose()
         {
-            mIsRecording = false;
+            // A recorder disposed without stop is stopped and released here.
+            if (mIsRecording) stop();
         }
 
     }

@@ -17,11 +17,10 @@ namespace com.milefen.dorvatro.record
     public class InnerRecord : ISingleRecordControl
     {
         /// <summary>
-        /// Kept in a static field so the delegate handed to native code is not garbage-collected
-        /// while capture is running; the field is shared by every instance, so a new instance
-        /// replaces it.
+        /// Kept in a field of each instance so the delegate handed to native code is not
+        /// garbage-collected while its capture is running.
         /// </summary>
-        static AComeAPI.ACOME_CALLBACK _acomeCallback;
+        AComeAPI.ACOME_CALLBACK _acomeCallback;
         private IntPtr oInst;
         private IntPtr pUserData;
         public event EventHandler<AudioEventArgs> AudioBuffReceived;
@@ -43,6 +42,8 @@ namespace com.milefen.dorvatro.record
         private Settings mSettings;
         private string mDeviceId = "";
         private bool isCheckDevice = false;
+        private Thread mCheckThread;
+        private Thread mMonitorThread;
 
         public InnerRecord(Settings setting, int channelid = 0,int micid = 1)
         {
@@ -111,11 +112,11 @@ namespace com.milefen.dorvatro.record
                 last_record_time = GetTimestamp();
 
                 // The silence filler thread runs only for the "inner" record type, and it stops
-                // once recording turns false.
+                // once recording turns false or a later start launches a new one.
                 if (mSettings.mConfig.cur_device.record_type.Equals("inner"))
                 {
-                    Thread thread = new Thread(new ThreadStart(CheckSendTime));
-                    thread.Start();
+                    mCheckThread = new Thread(new ThreadStart(CheckSendTime));
+                    mCheckThread.Start();
                 }
 
                 byte[] deviceIdRaw = new byte[1024];
@@ -126,12 +127,11 @@ namespace com.milefen.dorvatro.record
                 mDeviceId = string.Copy(Encoding.Default.GetString(deviceIdRaw));
                 LogUtil.Info("init default device id:" + mDeviceId);
 
-                // Every start(), including the one made by restart(), launches another monitor
-                // thread; the thread that called restart keeps looping as well, because
-                // isCheckDevice is set back to true here.
-                Thread threadMonitor = new Thread(new ThreadStart(onDeviceIdChange));
-                threadMonitor.Start();
+                // Every start(), including the one made by restart(), launches a new monitor
+                // thread; an older monitor (such as the one that called restart) ends its loop.
                 isCheckDevice = true;
+                mMonitorThread = new Thread(new ThreadStart(onDeviceIdChange));
+                mMonitorThread.Start();
                
                 return _ret;
             }
@@ -219,9 +219,8 @@ namespace com.milefen.dorvatro.record
                 }
                 Marshal.Copy(szData, buffer, rightlength, nDataByteLen);
 
-                // Only one frame is cut per call. If the carry grows to 1280 bytes or more, the
-                // next call fills the remaining space of the frame from it and holds the rest back
-                // again.
+                // One frame is cut here; a carry of 1280 bytes or more (a chunk longer than a
+                // frame) is cut again below, so only less than a frame is held back.
                 if (bufferlength + buffer.Length > 1280)
                 {
                     leftlength = 1280 - bufferlength;
@@ -258,6 +257,7 @@ namespace com.milefen.dorvatro.record
                     mAudioEvent.mData = null;
                     bufferlength = 0;
                 }
+                if (rightlength >= 1280) recordMsg(pUserData, nMsg, szData, 0);
             }
             catch (Exception e)
             {
@@ -271,7 +271,7 @@ namespace com.milefen.dorvatro.record
         /// </summary>
         private void CheckSendTime()
         {
-            while (recording)
+            while (recording && mCheckThread == Thread.CurrentThread)
             {
                 Thread.Sleep(40);
                 var now_record_time = GetTimestamp();
@@ -279,8 +279,8 @@ namespace com.milefen.dorvatro.record
                 if (timespan >= mSettings.mConfig.inner_no_data_timeout)
                 {
                     mAudioEventTmp.mData = new byte[1280];
-                    // This call has no null check, so the loop throws if no handler is attached.
-                    AudioBuffReceived(this, mAudioEventTmp);
+                    if (AudioBuffReceived != null)
+                        AudioBuffReceived(this, mAudioEventTmp);
                 }
             }
         }
@@ -291,7 +291,7 @@ namespace com.milefen.dorvatro.record
         /// </summary>
         private void onDeviceIdChange()
         {
-            while (isCheckDevice)
+            while (isCheckDevice && mMonitorThread == Thread.CurrentThread)
             {
                 try{
                     byte[] deviceIdRaw = new byte[1024];

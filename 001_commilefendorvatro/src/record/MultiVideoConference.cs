@@ -79,8 +79,10 @@ namespace com.milefen.dorvatro.record
             lRet = simpleRecord.start(16000, deviceId);
             if (lRet == 0)
             {
-                // The left recorder starts only if the right one started.
+                // The left recorder starts only if the right one started; if it fails, the right
+                // one is stopped again.
                 lRet = acomeRecord.start(16000, 0);
+                if (lRet != 0) simpleRecord.stop();
             }
             if (lRet == 0)
             {

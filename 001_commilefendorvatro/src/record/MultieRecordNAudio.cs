@@ -81,6 +81,7 @@ namespace com.milefen.dorvatro.record
                 CreateAsioOut();
                 asioOut.Play();
                 RecordState = (int)asioOut.PlaybackState;
+                isrecording = true;
                 ControlLight(1);
             }
             catch (Exception ex)
@@ -194,27 +195,24 @@ namespace com.milefen.dorvatro.record
                 // 将数据放在数组内部
                 mAudioEvents[channelid].mChannelId = channelid;
                 mAudioEvents[channelid].mMicId = channelid + 1;
-                // 若超出最大
-                if (mAudioEvents[channelid].mDataLength + Len >= SEND_FRAME_SIZE)
+                // 若超出最大 (a buffer may hold several frames: each whole frame is sent)
+                int offset = 0;
+                while (mAudioEvents[channelid].mDataLength + Len - offset >= SEND_FRAME_SIZE)
                 {
                     // 计算出多余字节个数
                     int left = SEND_FRAME_SIZE - mAudioEvents[channelid].mDataLength;
-                    Array.Copy(mBuffer, 0, mAudioEvents[channelid].mData, mAudioEvents[channelid].mDataLength, left);
+                    Array.Copy(mBuffer, offset, mAudioEvents[channelid].mData, mAudioEvents[channelid].mDataLength, left);
                     // 通知外部
                     if (this.AudioBuffReceived != null)
                     {
                         this.AudioBuffReceived(this, mAudioEvents[channelid]);
                     }
 
-                    int remain = Len - left;
-                    Array.Copy(mBuffer, left, mAudioEvents[channelid].mData, 0, remain);
-                    mAudioEvents[channelid].mDataLength = remain;
+                    offset += left;
+                    mAudioEvents[channelid].mDataLength = 0;
                 }
-                else
-                {
-                    Array.Copy(mBuffer, 0, mAudioEvents[channelid].mData, mAudioEvents[channelid].mDataLength, Len);
-                    mAudioEvents[channelid].mDataLength += Len;
-                }
+                Array.Copy(mBuffer, offset, mAudioEvents[channelid].mData, mAudioEvents[channelid].mDataLength, Len - offset);
+                mAudioEvents[channelid].mDataLength += Len - offset;
             }
             catch (Exception ex)
             {

@@ -40,13 +40,13 @@ namespace com.milefen.dorvatro.record
                 Array.Copy(buffer, mData, len);
                 if (mAudioEvent == null)
                 {
-                    // The event wraps mData directly; when len changes, mData is reallocated but
-                    // the event keeps its old array.
+                    // The event wraps mData directly; when len changes, mData is reallocated and
+                    // the event takes the new array.
                     mAudioEvent = new AudioEventArgs(mData, 0,1);
                 }
                 else
                 {
-                    Array.Copy(mData, mAudioEvent.mData, len);
+                    mAudioEvent.mData = mData;
                 }
                 // Raised without a null check; a missing handler throws and is logged.
                 AudioBuffReceived(this, mAudioEvent);
@@ -66,9 +66,9 @@ namespace com.milefen.dorvatro.record
             IMultiplexCore.registerSingleAudioCallback(m_callback);
             int ret = IMultiplexCore.start(Encoding.Default.GetBytes(m_configPath));
             LogUtil.Info("multiplex mode stare record");
-            isReordingFlag = true;
-            // Always returns 0; the engine's start result is not checked.
-            return 0;
+            isReordingFlag = ret == 0;
+            // The engine's start result is returned: 0 when it runs.
+            return ret;
         }
 
         public bool isRecording()

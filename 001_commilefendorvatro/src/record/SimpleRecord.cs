@@ -82,12 +82,12 @@ namespace com.milefen.dorvatro.record
         }
 
         /// <summary>
-        /// mIsRecording is never set to true here, so isRecording reports false even while capture
-        /// is running.
+        /// isRecording reports true once the capture has started.
         /// </summary>
         public int start(int sampleRate = 16000, int deviceId = 0)
         {
             int iret = mDoubleChannelRecord.start(sampleRate, deviceId);
+            mIsRecording = iret == 0;
             return iret;
         }
 
@@ -105,8 +105,9 @@ namespace com.milefen.dorvatro.record
 
         public void Dispose()
         {
-            // Only the flag is cleared here. Call stop to end the underlying capture.
+            // A capture still running is stopped and released by DoubleChannelRecord.Dispose.
             mIsRecording = false;
+            mDoubleChannelRecord.Dispose();
         }
     }
 }

@@ -151,7 +151,7 @@ namespace com.milefen.dorvatro.record
             // This order matters. Raw bytes are buffered, then whole 1024-byte frames are split,
             // then whole 1280-byte frames are emitted. Leftovers stay at the head of each buffer
             // for the next callback.
-            appendToBuff(e.Buffer);
+            appendToBuff(e.Buffer, e.BytesRecorded);
             mixBuff();
             sendBuff();
         }
@@ -168,10 +168,10 @@ namespace com.milefen.dorvatro.record
         }
 
 
-        private void appendToBuff(byte[] data)
+        private void appendToBuff(byte[] data, int length)
         {
-            Buffer.BlockCopy(data, 0, mBuff.wavBuff, mBuff.inLen, data.Length);
-            mBuff.inLen += data.Length;
+            Buffer.BlockCopy(data, 0, mBuff.wavBuff, mBuff.inLen, length);
+            mBuff.inLen += length;
         }
 
 
