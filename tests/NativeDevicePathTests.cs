@@ -6,8 +6,15 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Xunit;
 using SpeexCore = record::com.milefen.dorvatro.util.SpeexCore;
+using Settings = record::com.milefen.dorvatro.util.Settings;
+using DoubleChannelRecord = record::com.milefen.dorvatro.record.DoubleChannelRecord;
+using SimpleRecord = record::com.milefen.dorvatro.record.SimpleRecord;
+using InnerRecord = record::com.milefen.dorvatro.record.InnerRecord;
+using MultiVideoConference = record::com.milefen.dorvatro.record.MultiVideoConference;
+using ISingleRecordControl = record::com.milefen.dorvatro.record.ISingleRecordControl;
 
 namespace Dorvatro.Tests
 {
@@ -253,6 +260,144 @@ namespace Dorvatro.Tests
                 best = Math.Max(best, xy / Math.Sqrt(xx * yy));
             }
             return best;
+        }
+
+        /// <summary>Settings of the build output's config.json with cur_device set to a device of it (for a capture class run here).</summary>
+        private static Settings InProcess(string deviceId)
+        {
+            var settings = new Settings();
+            settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == deviceId);
+            return settings;
+        }
+
+        [Fact]
+        public void DefaultCaptureReportsRecordingAndDisposeEndsIt()
+        {
+            var simple = new SimpleRecord(InProcess("default"));
+            Assert.Equal(0, simple.start(16000, 0));
+            Assert.True(simple.isRecording());
+            Assert.Equal(0, simple.stop());
+            Assert.False(simple.isRecording());
+
+            var capture = new DoubleChannelRecord(0);
+            int frames = 0;
+            capture.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
+            Assert.Equal(0, capture.start(16000, 0));
+            Assert.True(capture.isRecording());
+            Assert.True(Harness.WaitFor(() => frames, n => n > 0, 5) > 0);
+            // disposed without stop: the native capture ends
+            capture.Dispose();
+            int after = frames;
+            Thread.Sleep(300);
+            Assert.Equal(after, frames);
+        }
+
+        [Fact]
+        public void FailedEngineStartIsReportedAndLeavesNothingCapturing()
+        {
+            // the multiplex engine runs once: a second start fails
+            Type multiplex = typeof(SimpleRecord).Assembly.GetType("com.milefen.dorvatro.record.MultiplexRecord");
+            var first = (ISingleRecordControl)Activator.CreateInstance(multiplex, InProcess("multiplex"));
+            var second = (ISingleRecordControl)Activator.CreateInstance(multiplex, InProcess("multiplex"));
+            Assert.Equal(0, first.start(16000, 0));
+            Assert.NotEqual(0, second.start(16000, 0));
+            Assert.False(second.isRecording());
+            first.stop();
+
+            // the video conference's left (AComeAPI) capture fails after its right one started
+            var conference = new MultiVideoConference(InProcess("videoconference"));
+            int frames = 0;
+            conference.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
+            Environment.SetEnvironmentVariable("DORVATRO_ACOME_START_FAIL", "1");
+            try
+            {
+                Assert.NotEqual(0, conference.start(2, ""));
+                int after = frames;
+                Thread.Sleep(300);
+                Assert.Equal(after, frames);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DORVATRO_ACOME_START_FAIL", null);
+                conference.stop();
+            }
+        }
+
+        [Fact]
+        public void InnerCapturesKeepTheirCallbacksAndCutEveryFrame()
+        {
+            var first = new InnerRecord(InProcess("inner"));
+            int frames = 0;
+            first.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
+            Assert.Equal(0, first.start());
+            try
+            {
+                // a second instance (another channel) while the first captures
+                var second = new InnerRecord(InProcess("inner"), 1, 2);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
+                int before = frames;
+                Thread.Sleep(500);
+                Assert.True(frames > before);
+
+                // native chunks longer than a frame (3 x 4000 bytes): every whole frame is sent at once
+                var sent = new List<byte>();
+                second.AudioBuffReceived += (s, e) => sent.AddRange(e.mData);
+                byte[] input = File.ReadAllBytes(Harness.PcmFile(6000));
+                var handle = System.Runtime.InteropServices.GCHandle.Alloc(input, System.Runtime.InteropServices.GCHandleType.Pinned);
+                var recordMsg = typeof(InnerRecord).GetMethod("recordMsg", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                for (int i = 0; i < 3; i++)
+                {
+                    recordMsg.Invoke(second, new object[] { IntPtr.Zero, 0, handle.AddrOfPinnedObject() + 4000 * i, 4000 });
+                }
+                handle.Free();
+                Assert.Equal(input.Take(9 * Frame), sent);
+            }
+            finally
+            {
+                first.stop();
+            }
+        }
+
+        [Fact]
+        public void InnerCaptureFillsSilenceOnceAndRestartsOnceOnEachDeviceChange()
+        {
+            var settings = InProcess("inner");
+            settings.mConfig.inner_no_data_timeout = 200;
+            // the source plays 0.2 s once per capture start, then sends nothing
+            Environment.SetEnvironmentVariable("DORVATRO_PCM_FILE", Harness.PcmFile(3200));
+            Environment.SetEnvironmentVariable("DORVATRO_PCM_ONCE", "1");
+            var inner = new InnerRecord(settings);
+            try
+            {
+                Assert.Equal(0, inner.start());
+                // no handler yet while the silence timeout passes
+                Thread.Sleep(700);
+                int threads = Directory.GetDirectories("/proc/self/task").Length;
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var silent = new System.Collections.Concurrent.ConcurrentQueue<long>();
+                inner.AudioBuffReceived += (s, e) => { if (e.mData.All(b => b == 0)) silent.Enqueue(watch.ElapsedMilliseconds); };
+                for (int i = 1; i <= 3; i++)
+                {
+                    // a new default device, polled once a second: the capture restarts
+                    Environment.SetEnvironmentVariable("DORVATRO_ACOME_DEVICE_ID", "{stand-in-device-" + i + "}");
+                    Thread.Sleep(i < 3 ? 1200 : 2200);
+                }
+                long from = watch.ElapsedMilliseconds;
+                Thread.Sleep(1000);
+                // one silence filler: a silent frame per 40 ms; one device monitor
+                Assert.InRange(silent.Count(t => t >= from && t < from + 1000), 15, 26);
+                Assert.InRange(Directory.GetDirectories("/proc/self/task").Length - threads, -3, 1);
+            }
+            finally
+            {
+                inner.stop();
+                foreach (string name in new[] { "DORVATRO_PCM_FILE", "DORVATRO_PCM_ONCE", "DORVATRO_ACOME_DEVICE_ID" })
+                {
+                    Environment.SetEnvironmentVariable(name, null);
+                }
+            }
         }
 
         [Fact]
