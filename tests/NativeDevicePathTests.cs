@@ -283,13 +283,20 @@ namespace Dorvatro.Tests
             int frames = 0;
             capture.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
             Assert.Equal(0, capture.start(16000, 0));
-            Assert.True(capture.isRecording());
-            Assert.True(Harness.WaitFor(() => frames, n => n > 0, 5) > 0);
-            // disposed without stop: the native capture ends
-            capture.Dispose();
-            int after = frames;
-            Thread.Sleep(300);
-            Assert.Equal(after, frames);
+            try
+            {
+                Assert.True(capture.isRecording());
+                Assert.True(Harness.WaitFor(() => frames, n => n > 0, 5) > 0);
+                // disposed without stop: the native capture ends
+                capture.Dispose();
+                int after = frames;
+                Thread.Sleep(300);
+                Assert.Equal(after, frames);
+            }
+            finally
+            {
+                capture.stop();
+            }
         }
 
         [Fact]
