@@ -275,8 +275,9 @@ namespace Dorvatro.Tests
         {
             var simple = new SimpleRecord(InProcess("default"));
             Assert.Equal(0, simple.start(16000, 0));
-            Assert.True(simple.isRecording());
+            bool recording = simple.isRecording();
             Assert.Equal(0, simple.stop());
+            Assert.True(recording);
             Assert.False(simple.isRecording());
 
             var capture = new DoubleChannelRecord(0);
