@@ -380,23 +380,24 @@ namespace Dorvatro.Tests
             try
             {
                 Assert.Equal(0, inner.start());
-                // no handler yet while the silence timeout passes
+                // no handler yet while the silence timeout passes; the silence filler goes on
                 Thread.Sleep(700);
-                int threads = Directory.GetDirectories("/proc/self/task").Length;
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 var silent = new System.Collections.Concurrent.ConcurrentQueue<long>();
                 inner.AudioBuffReceived += (s, e) => { if (e.mData.All(b => b == 0)) silent.Enqueue(watch.ElapsedMilliseconds); };
+                Assert.NotEmpty(Harness.WaitFor(() => silent, q => q.Count > 0, 1));
+                int threads = Directory.GetDirectories("/proc/self/task").Length;
                 for (int i = 1; i <= 3; i++)
                 {
                     // a new default device, polled once a second: the capture restarts
                     Environment.SetEnvironmentVariable("DORVATRO_ACOME_DEVICE_ID", "{stand-in-device-" + i + "}");
-                    Thread.Sleep(i < 3 ? 1200 : 2200);
+                    Thread.Sleep(i < 3 ? 1100 : 2200);
                 }
                 long from = watch.ElapsedMilliseconds;
                 Thread.Sleep(1000);
-                // one silence filler: a silent frame per 40 ms; one device monitor
+                // one silence filler (a silent frame per 40 ms) and one device monitor, as before the changes
                 Assert.InRange(silent.Count(t => t >= from && t < from + 1000), 15, 26);
-                Assert.InRange(Directory.GetDirectories("/proc/self/task").Length - threads, -3, 1);
+                Assert.InRange(Directory.GetDirectories("/proc/self/task").Length, 0, threads);
             }
             finally
             {
