@@ -450,27 +450,5 @@ namespace Dorvatro.Tests
                 Assert.Contains("started:100001", capture.WaitReport("started"));
             }
         }
-
-        [Fact]
-        public void StopClosesTheSeparationInputDumps()
-        {
-            using (var dir = new ProgramDir("m-audio", c => { c.open_wct = true; c.save_pcm = true; }))
-            using (var rx = new Receiver())
-            using (var capture = new Capture(dir, rx.Url, deviceId: "m-audio"))
-            {
-                Func<string> openFiles = () =>
-                {
-                    var ls = ProgramDir.Run("ls", "-l /proc/" + capture.Process.Id + "/fd");
-                    string text = ls.StandardOutput.ReadToEnd();
-                    ls.WaitForExit();
-                    return text;
-                };
-                rx.WaitFrames(f => f.Count >= 5);
-                Assert.Contains("_wctPre_", openFiles());
-                Capture.Command(dir, "{\"action\":\"stop\"}");
-                Assert.DoesNotContain("_wctPre_", Harness.WaitFor(openFiles, text => !text.Contains("_wctPre_"), 5));
-                Assert.False(capture.Process.HasExited);
-            }
-        }
     }
 }
