@@ -12,7 +12,6 @@ using System.Threading;
 using Xunit;
 using MultieRecordBoschCCS1000D = record::com.milefen.dorvatro.record.MultieRecordBoschCCS1000D;
 using MultieRecordTaidenDante = record::com.milefen.dorvatro.record.MultieRecordTaidenDante;
-using Settings = record::com.milefen.dorvatro.util.Settings;
 
 namespace Dorvatro.Tests
 {
@@ -357,8 +356,7 @@ namespace Dorvatro.Tests
             int port = ProgramDir.FreePorts(1);
             using (var device = new Device("boschCCS1000D --port " + port + " --mics 7"))
             {
-                var settings = new Settings();
-                settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == "boschCCS1000D");
+                var settings = Harness.InProcess("boschCCS1000D");
                 settings.mConfig.cur_device.conference_host_ip = "127.0.0.1:" + port;
                 var recorder = new MultieRecordBoschCCS1000D(settings);
                 Func<List<string>, int> polls = lines => lines.Count(l => l.StartsWith("http GET /api/speakers"));
@@ -412,8 +410,7 @@ namespace Dorvatro.Tests
             using (var device = new Device("taiden --reply-port " + replyPort + " --mics 5,7 --hold 1000"))
             {
                 // stop then start on the same instance: nothing in the program does it, so the recorder is driven directly
-                var settings = new Settings();
-                settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == "taiden");
+                var settings = Harness.InProcess("taiden");
                 settings.mConfig.cur_device.channel_number = 2;
                 settings.mConfig.cur_device.com_port = replyPort.ToString();
                 settings.mDeviceIndexs = new[] { 0, 1 };

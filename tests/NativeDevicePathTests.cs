@@ -9,7 +9,6 @@ using System.Text;
 using System.Threading;
 using Xunit;
 using SpeexCore = record::com.milefen.dorvatro.util.SpeexCore;
-using Settings = record::com.milefen.dorvatro.util.Settings;
 using DoubleChannelRecord = record::com.milefen.dorvatro.record.DoubleChannelRecord;
 using SimpleRecord = record::com.milefen.dorvatro.record.SimpleRecord;
 using InnerRecord = record::com.milefen.dorvatro.record.InnerRecord;
@@ -262,18 +261,10 @@ namespace Dorvatro.Tests
             return best;
         }
 
-        /// <summary>Settings of the build output's config.json with cur_device set to a device of it (for a capture class run here).</summary>
-        private static Settings InProcess(string deviceId)
-        {
-            var settings = new Settings();
-            settings.mConfig.cur_device = settings.mConfig.all_devices.Find(d => d.device_id == deviceId);
-            return settings;
-        }
-
         [Fact]
         public void DefaultCaptureReportsRecordingAndDisposeEndsIt()
         {
-            var simple = new SimpleRecord(InProcess("default"));
+            var simple = new SimpleRecord(Harness.InProcess("default"));
             Assert.Equal(0, simple.start(16000, 0));
             bool recording = simple.isRecording();
             Assert.Equal(0, simple.stop());
@@ -305,15 +296,15 @@ namespace Dorvatro.Tests
         {
             // the multiplex engine runs once: a second start fails
             Type multiplex = typeof(SimpleRecord).Assembly.GetType("com.milefen.dorvatro.record.MultiplexRecord");
-            var first = (ISingleRecordControl)Activator.CreateInstance(multiplex, InProcess("multiplex"));
-            var second = (ISingleRecordControl)Activator.CreateInstance(multiplex, InProcess("multiplex"));
+            var first = (ISingleRecordControl)Activator.CreateInstance(multiplex, Harness.InProcess("multiplex"));
+            var second = (ISingleRecordControl)Activator.CreateInstance(multiplex, Harness.InProcess("multiplex"));
             Assert.Equal(0, first.start(16000, 0));
             Assert.NotEqual(0, second.start(16000, 0));
             Assert.False(second.isRecording());
             first.stop();
 
             // the video conference's left (AComeAPI) capture fails after its right one started
-            var conference = new MultiVideoConference(InProcess("videoconference"));
+            var conference = new MultiVideoConference(Harness.InProcess("videoconference"));
             int frames = 0;
             conference.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
             Environment.SetEnvironmentVariable("DORVATRO_ACOME_START_FAIL", "1");
@@ -334,14 +325,14 @@ namespace Dorvatro.Tests
         [Fact]
         public void InnerCapturesKeepTheirCallbacksAndCutEveryFrame()
         {
-            var first = new InnerRecord(InProcess("inner"));
+            var first = new InnerRecord(Harness.InProcess("inner"));
             int frames = 0;
             first.AudioBuffReceived += (s, e) => Interlocked.Increment(ref frames);
             Assert.Equal(0, first.start());
             try
             {
                 // a second instance (another channel) while the first captures
-                var second = new InnerRecord(InProcess("inner"), 1, 2);
+                var second = new InnerRecord(Harness.InProcess("inner"), 1, 2);
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
@@ -371,7 +362,7 @@ namespace Dorvatro.Tests
         [Fact]
         public void InnerCaptureFillsSilenceOnceAndRestartsOnceOnEachDeviceChange()
         {
-            var settings = InProcess("inner");
+            var settings = Harness.InProcess("inner");
             settings.mConfig.inner_no_data_timeout = 200;
             // the source plays 0.2 s once per capture start, then sends nothing
             Environment.SetEnvironmentVariable("DORVATRO_PCM_FILE", Harness.PcmFile(3200));
