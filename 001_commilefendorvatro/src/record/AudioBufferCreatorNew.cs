@@ -14,7 +14,7 @@ namespace com.milefen.dorvatro.@record
 
         private util.DownSampling mdownSampling;
 
-        private int mdowmSamplingInt32s;
+        private int mResampleIns;
 
         public int ChannelId { get; private set; }
 
@@ -29,7 +29,7 @@ namespace com.milefen.dorvatro.@record
             MinQueueLength = 1;
             IsUseTwoQueue = false;
             mdownSampling = new util.DownSampling();
-            mdowmSamplingInt32s = mdownSampling.createResample(CAR_SAMPLING);
+            mResampleIns = mdownSampling.createResample(CAR_SAMPLING);
         }
 
         protected override void JoinDataPackage(byte[] data, int len)
@@ -57,7 +57,7 @@ namespace com.milefen.dorvatro.@record
                 .SelectMany(x => new byte[] { x.Last().x, x.First().x }).ToArray();
 
             byte[] buff2 = new byte[SEND_FRAME_SIZE];
-            mdownSampling.resampleData(mdowmSamplingInt32s, buff, buff.Length, buff2, buff2.Length);
+            mdownSampling.resampleData(mResampleIns, buff, buff.Length, buff2, buff2.Length);
 
             // Ticks are 100 ns, so dividing by 10000 gives milliseconds; a summary is logged about
             // every 4 s.
@@ -99,7 +99,7 @@ namespace com.milefen.dorvatro.@record
         {
             // Releases the resampler handle made in the constructor.
             if (mdownSampling != null)
-                mdownSampling.destroyResample(mdowmSamplingInt32s);
+                mdownSampling.destroyResample(mResampleIns);
         }
     }
 }

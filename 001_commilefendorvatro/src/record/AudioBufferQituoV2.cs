@@ -46,13 +46,13 @@ namespace com.milefen.dorvatro.@record
             // Splits a received stream on the two-byte marker 0x2a 0x23 that starts each packet
             // and passes only whole packets of PKG_LEN on.
             if (len == 0) return;
-            bool hasendfalg = false;
+            bool foundMarker = false;
             for (int i = 1; i < len; i++)
             {
                 //查找查字头
                 if ((0x2a == data[i - 1]) && (0x23 == data[i]))
                 {
-                    hasendfalg = true;
+                    foundMarker = true;
                     //buffer里有数据，说明收到半包，（1）组成一个完整的包再解析（2）丢弃buffer数据
                     if (bufLen > 0)
                     {
@@ -98,7 +98,7 @@ namespace com.milefen.dorvatro.@record
                 }
             }
             // With no marker in this call the data is all continuation of the held packet.
-            if (hasendfalg == false)
+            if (foundMarker == false)
             {
                 if (bufLen + len == PKG_LEN) //有一个包完整了
                 {

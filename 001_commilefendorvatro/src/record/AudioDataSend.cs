@@ -133,10 +133,10 @@ namespace com.milefen.dorvatro.record
         {
             try
             {
-                string[] something = mSettings.mAue.Split(new char[] { '-' });
+                string[] aueParts = mSettings.mAue.Split(new char[] { '-' });
                 // Expects the aue value to hold the sample rate after the first '-'; a value
                 // without it throws here and the encode returns null.
-                int sampleRate = int.Parse(something[1]);
+                int sampleRate = int.Parse(aueParts[1]);
                 byte[] speexData = SpeexTool.encode(data, sampleRate, 1);
                 return speexData;
             }

@@ -161,12 +161,12 @@ namespace com.milefen.dorvatro.record
                 if (e.mMicId != curMicId)
                 {
                     curMicId = e.mMicId;
-                    var curMicTimestamp = curMicChangeTime;
+                    var lastMicChangeTime = curMicChangeTime;
                     curMicChangeTime = DateTime.Now.Ticks;
                     // Ticks are 100 ns, so 2,000,000 ticks is 200 ms: a switch coming under 200 ms
                     // after the previous one drops this frame, so rapid back-and-forth switches
                     // are not forwarded.
-                    if (DateTime.Now.Ticks - curMicTimestamp < 2000000)//小于200ms
+                    if (DateTime.Now.Ticks - lastMicChangeTime < 2000000)//小于200ms
                     {
                         return;
                     }
@@ -298,8 +298,8 @@ namespace com.milefen.dorvatro.record
                 mDataCount += e.mData.Length;
                 // At 32 bytes per ms of 16 kHz 16-bit audio, this gives the elapsed ms per
                 // channel.
-                long thirdValue = mDataCount / mValues.Length / 32;
-                UiUtil.setUiInfo(thirdValue, mValues, nMicids);
+                long timeLen = mDataCount / mValues.Length / 32;
+                UiUtil.setUiInfo(timeLen, mValues, nMicids);
             }
 
             #endregion

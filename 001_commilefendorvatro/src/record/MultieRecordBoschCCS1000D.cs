@@ -178,8 +178,8 @@ namespace com.milefen.dorvatro.record
                             // others are ignored.
                             Speaker speaker = speakers[0];
                             String micId = speaker.seatName;
-                            int temp = 0;
-                            bool pResult = int.TryParse(micId, out temp);
+                            int speakerMicId = 0;
+                            bool pResult = int.TryParse(micId, out speakerMicId);
                             if (!pResult)
                             {
                                 LogUtil.Error("speaker seatName is not number ! " + micId, new Exception());
@@ -188,9 +188,9 @@ namespace com.milefen.dorvatro.record
                             // MicidsChanged fires only on a change. cur_micid is updated even when
                             // it does not change, so last_micid ends up equal to cur_micid on a
                             // steady speaker.
-                            if (cur_micid != temp)
+                            if (cur_micid != speakerMicId)
                             {
-                                nMicids[0] = temp;
+                                nMicids[0] = speakerMicId;
                                 if (MicidsChanged != null)
                                 {
                                     MicidsChanged(this, new MicidsChangeArgs(nMicids));
@@ -198,9 +198,9 @@ namespace com.milefen.dorvatro.record
                                 }
                             }
                             last_micid = cur_micid;
-                            cur_micid = temp;
+                            cur_micid = speakerMicId;
 
-                            LogUtil.Debug("get CCS 1000D current speaker id=" + temp);
+                            LogUtil.Debug("get CCS 1000D current speaker id=" + speakerMicId);
 
 
                         }

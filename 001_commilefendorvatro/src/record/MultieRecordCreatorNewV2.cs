@@ -134,10 +134,10 @@ namespace com.milefen.dorvatro.record
 
         protected override void DoDispose()
         {
-            foreach (var southClient in mUdpClient)
+            foreach (var udpClient in mUdpClient)
             {
-                if (southClient != null)
-                    southClient.Close();
+                if (udpClient != null)
+                    udpClient.Close();
             }
         }
         private class ThreadParam

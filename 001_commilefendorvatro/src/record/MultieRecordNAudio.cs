@@ -57,10 +57,10 @@ namespace com.milefen.dorvatro.record
         /// </summary>
         byte[] inputBuffer = null;
 
-        public MultieRecordNAudio(Settings ms)
+        public MultieRecordNAudio(Settings settings)
         {
             // 数据初始化
-            mSettings = ms;
+            mSettings = settings;
             // 准备通知数组
             mAudioEvents = new AudioEventArgs[mSettings.mConfig.cur_device.channel_number];
             for (int i = 0; i < mAudioEvents.Length; i++)

@@ -60,7 +60,7 @@ namespace com.milefen.dorvatro.record
                 mUdpReceiver.start();
             }
             mMultieRecordUnfined = new MultieRecordUnfined(mSettings);
-            mMultieRecordUnfined.AudioBuffReceived += mSimpleRecord_AudioBuffReceived;
+            mMultieRecordUnfined.AudioBuffReceived += mMultieRecordUnfined_AudioBuffReceived;
             mMultieRecordUnfined.MicidsChanged += mMultieRecordUnfined_MicidsChanged;
             // Re-polls the hosts every second so microphone bindings follow speakers turning on
             // and off.
@@ -76,7 +76,7 @@ namespace com.milefen.dorvatro.record
             }
         }
 
-        private void mSimpleRecord_AudioBuffReceived(object sender, AudioEventArgs e)
+        private void mMultieRecordUnfined_AudioBuffReceived(object sender, AudioEventArgs e)
         {
             // The channel is the position of the device id in mDeviceIndexs; devices not listed
             // are dropped.

@@ -131,12 +131,12 @@ namespace com.milefen.dorvatro.record
                 mDataCount += e.mData.Length;
                 // Bytes divided by 32 gives ms at 16 kHz 16-bit; at 8 kHz it is 16 bytes per ms.
                 // Other sample rates use 32.
-                long thirdValue = mDataCount / 32;
+                long timeLen = mDataCount / 32;
                 if (mSettings.mConfig.cur_device.sample_rate == 8000)
                 {
-                    thirdValue = mDataCount / 16;
+                    timeLen = mDataCount / 16;
                 }
-                UiUtil.setUiInfo(thirdValue, mValues, nMicids);
+                UiUtil.setUiInfo(timeLen, mValues, nMicids);
                 // id is never incremented, so every frame is sent with id 0.
                 e.id = id;
                 e.mDataLength = e.mData.Length;

@@ -91,8 +91,8 @@ namespace com.milefen.dorvatro.record
             }
             else
             {
-                JavaScriptSerializer obj = new JavaScriptSerializer();
-                ActionEvent actionEvent = obj.Deserialize<ActionEvent>(resultStr);
+                JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
+                ActionEvent actionEvent = jsonSerializer.Deserialize<ActionEvent>(resultStr);
 
                 if (actionEvent == null)
                 {

@@ -92,10 +92,10 @@ namespace com.milefen.dorvatro.record
         public delegate void RecvAudioCB(IntPtr buf, int len);
 
         /// <param name="chCount">interleaved channels the device delivers: 2, or channel_number for the 8-mic array</param>
-        public SxArrayDevAI2to1(Settings ms, int chCount = 2)
+        public SxArrayDevAI2to1(Settings settings, int chCount = 2)
         {
             // 数据初始化
-            mSettings = ms;
+            mSettings = settings;
             channelCount = chCount;
             shortAudioData = new short[maxCountOfPackage * channelCount * samplesPerChn];
             // 准备通知数组

@@ -66,10 +66,10 @@ namespace com.milefen.dorvatro.record
 
             // value is in milliseconds. Example: 3725000 gives 3725 s, which formats as
             // "01:02:05". Hours above 99 simply grow wider.
-            int mSecond = (int)(value / 1000);
-            int hour = mSecond / 3600;
-            int minute = (mSecond - hour * 3600) / 60;
-            int second = mSecond % 60;
+            int totalSeconds = (int)(value / 1000);
+            int hour = totalSeconds / 3600;
+            int minute = (totalSeconds - hour * 3600) / 60;
+            int second = totalSeconds % 60;
 
             string times = "";
 
@@ -117,18 +117,18 @@ namespace com.milefen.dorvatro.record
             // Reads 16-bit little-endian samples. A trailing odd byte is ignored.
             for (int i = 0; i < data.Length - 1; i += 2)
             {
-                byte a = data[i];
-                byte b = data[i + 1];
-                short c = (short)((a & 0xFF) | ((b << 8) & 0xFF00));
-                if (c < 0)
+                byte low = data[i];
+                byte high = data[i + 1];
+                short sample = (short)((low & 0xFF) | ((high << 8) & 0xFF00));
+                if (sample < 0)
                 {
                     // Negating -32768 wraps back to -32768, so a full-scale negative sample never
                     // raises max.
-                    c = (short)(c * -1);
+                    sample = (short)(sample * -1);
                 }
-                if (max < c)
+                if (max < sample)
                 {
-                    max = c;
+                    max = sample;
                 }
             }
 
@@ -176,13 +176,13 @@ namespace com.milefen.dorvatro.record
             short max = 0;
             for (int i = 0; i < length - 1; i += 2)
             {
-                byte a = data[i];
-                byte b = data[i + 1];
-                short c = (short)((a & 0xFF) | ((b << 8) & 0xFF00));
-                if (c < 0)
-                    c *= -1;
-                if (max < c)
-                    max = c;
+                byte low = data[i];
+                byte high = data[i + 1];
+                short sample = (short)((low & 0xFF) | ((high << 8) & 0xFF00));
+                if (sample < 0)
+                    sample *= -1;
+                if (max < sample)
+                    max = sample;
             }
             return max;
         }

@@ -33,9 +33,9 @@ namespace com.milefen.dorvatro.util
             {
                 return true;
             }
-            int i = 0;
-            // The connection flags written into i are ignored; only the boolean result decides.
-            if (!InternetGetConnectedState(ref i, 0))
+            int flags = 0;
+            // The connection flags written into flags are ignored; only the boolean result decides.
+            if (!InternetGetConnectedState(ref flags, 0))
             {
                 return false;
             }

@@ -13,7 +13,7 @@ namespace com.milefen.dorvatro.util
             try
             {
                 // Reading MainModule of other processes can fail for access or bitness reasons;
-                // getProcName returns empty then, so such processes are skipped.
+                // getProcPath returns empty then, so such processes are skipped.
                 string curProcPath = Process.GetCurrentProcess().MainModule.FileName;
                 string curProcName = System.IO.Path.GetFileName(curProcPath);
                 int curProcId = Process.GetCurrentProcess().Id;
@@ -28,7 +28,7 @@ namespace com.milefen.dorvatro.util
                 {
                     Process process = proArray[i];
                     // Matches any process whose exe has the same file name, from any folder.
-                    if (System.IO.Path.GetFileName(getProcName(process)) == curProcName)
+                    if (System.IO.Path.GetFileName(getProcPath(process)) == curProcName)
                     {
                         if (process.Id != curProcId)
                         {
@@ -45,12 +45,12 @@ namespace com.milefen.dorvatro.util
             }
         }
 
-        private static string getProcName(Process tmp)
+        private static string getProcPath(Process process)
         {
             string file = "";
             try
             {
-                file = tmp.MainModule.FileName;
+                file = process.MainModule.FileName;
             }
             catch
             {

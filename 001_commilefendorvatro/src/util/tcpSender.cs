@@ -37,8 +37,8 @@ namespace com.milefen.dorvatro.util
             _localEp = new IPEndPoint(_address, _listeningPort);
 
             // With _bufferSize 3 this is 3 * 60 * 1000 / 40 = 4500 entries.
-            int minsize = (_bufferSize * 60 * 1000) / 40;
-            _queueBufferHandler = new QueueBufferHandler(minsize);
+            int maxSize = (_bufferSize * 60 * 1000) / 40;
+            _queueBufferHandler = new QueueBufferHandler(maxSize);
             _queueBufferHandler.QueueCallBack += QueueBufferHandler_QueueCallBack;
         }
         //队列回调

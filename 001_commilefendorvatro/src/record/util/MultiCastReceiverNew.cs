@@ -43,7 +43,7 @@ namespace com.milefen.dorvatro.record.util
         private int outlength = 0;
 
         long id = 0;
-        int tempMicid = 0;
+        int lastMicid = 0;
         ReceiveMicidArgs ReceiveMicid = null;
 
         public MultiCastReceiverNew(int channelId, int mid, string multicasthost, int udpport, int localport)
@@ -140,9 +140,9 @@ namespace com.milefen.dorvatro.record.util
                         micId = ConverterHelper.To10(tempMicIdStr);
 
                         // MicidCallBack fires only when the id differs from the last one reported.
-                        // If no handler is attached, tempMicid is not updated, so the change fires
+                        // If no handler is attached, lastMicid is not updated, so the change fires
                         // once a handler subscribes.
-                        if (micId != tempMicid)
+                        if (micId != lastMicid)
                         {
                             if (MicidCallBack != null)
                             {
@@ -150,7 +150,7 @@ namespace com.milefen.dorvatro.record.util
                                 // handlers that keep it will see later ids.
                                 ReceiveMicid.Micid = micId;
                                 MicidCallBack(this, ReceiveMicid);
-                                tempMicid = micId;
+                                lastMicid = micId;
                             }
                         }
 

@@ -7,15 +7,15 @@ namespace com.milefen.dorvatro.record.util.multiplex
     /// </summary>
     class IMultiplexCore
     {
-        private const string CT_LIB = @"C:\dorvatro_record_websocket\lib\multiplexModeDll.dll";
+        private const string MULTIPLEX_LIB = @"C:\dorvatro_record_websocket\lib\multiplexModeDll.dll";
 
-        [DllImport(CT_LIB, EntryPoint = "start", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(MULTIPLEX_LIB, EntryPoint = "start", CallingConvention = CallingConvention.Cdecl)]
         public static extern int start(byte[] path);
 
-        [DllImport(CT_LIB, EntryPoint = "stop", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(MULTIPLEX_LIB, EntryPoint = "stop", CallingConvention = CallingConvention.Cdecl)]
         public static extern int stop();
 
-        [DllImport(CT_LIB, EntryPoint = "isRecording", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(MULTIPLEX_LIB, EntryPoint = "isRecording", CallingConvention = CallingConvention.Cdecl)]
         public static extern byte isRecording();
 
         /// <summary>
@@ -25,11 +25,11 @@ namespace com.milefen.dorvatro.record.util.multiplex
         /// </summary>
         public delegate void CallbackDelegate([MarshalAs(UnmanagedType.LPArray, SizeConst = 1280)] byte[] buffer, int len);
 
-        [DllImport(CT_LIB, EntryPoint = "registerSingleAudioCallback", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(MULTIPLEX_LIB, EntryPoint = "registerSingleAudioCallback", CallingConvention = CallingConvention.Cdecl)]
         public static extern void registerSingleAudioCallback(CallbackDelegate callback);
 
 
-        [DllImport(CT_LIB, EntryPoint = "startTest", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(MULTIPLEX_LIB, EntryPoint = "startTest", CallingConvention = CallingConvention.Cdecl)]
         public static extern int startTest(byte[] path);
     }
 }

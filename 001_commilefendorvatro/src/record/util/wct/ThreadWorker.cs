@@ -54,19 +54,19 @@ namespace com.milefen.dorvatro.record.util.wct
             nAlreadyWriteBytes += audioData.mData.Length;
             byte[] outdata = null;
             int nOutLen = 0;
-            byte[] outLenPre = null;
+            byte[] outdataPre = null;
             int nOutLenPre = 0;
             int ct_status = 0;
             int timeStart = 0;
-            // i is passed by ref, so the engine can report results for a different mic id than
+            // nMicId is passed by ref, so the engine can report results for a different mic id than
             // this channel.
-            int i = mChannelId;
+            int nMicId = mChannelId;
             bool bBreak = false;
             // Reads repeat until status 0 or 4. Statuses 1 to 3 carry data; any other value sleeps
             // 1 ms and polls again, which blocks writeData.
             while (!bBreak)
             {
-                ret = mWctWorker.audioDataRead(mInstance, ref i, ref outdata, ref nOutLen, ref outLenPre, ref nOutLenPre, ref ct_status, ref timeStart);
+                ret = mWctWorker.audioDataRead(mInstance, ref nMicId, ref outdata, ref nOutLen, ref outdataPre, ref nOutLenPre, ref ct_status, ref timeStart);
                 switch (ct_status)
                 {
                     case 0:
@@ -75,7 +75,7 @@ namespace com.milefen.dorvatro.record.util.wct
                     case 1:
                     case 2:
                     case 3:
-                        handleReadData(i, outdata, nOutLen, outLenPre, nOutLenPre, ct_status, timeStart);
+                        handleReadData(nMicId, outdata, nOutLen, outdataPre, nOutLenPre, ct_status, timeStart);
                         break;
                     case 4:
                         bBreak = true;

@@ -64,16 +64,16 @@ namespace com.milefen.dorvatro.record.util.wct
                         // Each chunk reopens the file. A short final read still returns 1280
                         // bytes, with the tail left as zeros.
                         byte[] readData = ReadData(files[i].FullName, nAlreadyWriteBytes, buffer_size);
-                        AudioEventArgs lp = new AudioEventArgs();
-                        lp.mData = readData;
-                        lp.mChannelId = i;
-                        lp.id = msgId;
-                        if (lp.mData == null)
+                        AudioEventArgs audioEvent = new AudioEventArgs();
+                        audioEvent.mData = readData;
+                        audioEvent.mChannelId = i;
+                        audioEvent.id = msgId;
+                        if (audioEvent.mData == null)
                         {
                             continue;
                         }
                         else
-                            mWctController.toWct(lp);
+                            mWctController.toWct(audioEvent);
                        
                     }
                     if (!finishAll)
