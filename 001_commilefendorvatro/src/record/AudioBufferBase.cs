@@ -210,19 +210,17 @@ namespace com.milefen.dorvatro.record
         public static int byte2int(byte ch0, byte ch1)
         {
             // Big-endian: bytes 0x01, 0x02 give 258.
-            int iInt = (ch1 & 0xFF) |
+            return (ch1 & 0xFF) |
                 ((ch0 << 8) & 0xFF00); // | 表示安位或  
-            return iInt;
         }
 
         //把 4个字节转换位 long
         public static long byte2long(byte ch0, byte ch1, byte ch2, byte ch3)
         {
-            long lLong = (ch3 & 0xFF) |
+            return (ch3 & 0xFF) |
                 ((ch2 << 8) & 0xFF00) |
                 ((ch1 << 16) & 0xFF0000) |
                 ((ch0 << 24) & 0xFF000000); // | 表示安位或  
-            return lLong;
         }
 
         public virtual void Dispose()

@@ -150,7 +150,7 @@ namespace com.milefen.dorvatro.@record
                     mSubLastSeq = seqIdx;
                 }
                 // After UInt32.MaxValue the count restarts, so the wrap is not counted as lost.
-                if (mSubLastSeq == (long)UInt32.MaxValue)
+                if (mSubLastSeq == UInt32.MaxValue)
                 {
                     mSubLastSeq = 0;
                 }

@@ -93,9 +93,7 @@ namespace com.milefen.dorvatro.@record
         static int byte2int(byte ch0, byte ch1)
         {
             // ch0 is the high byte: 0x01,0x02 gives 258.
-            int intRst = ((ch1 & 0xFF) | (ch0 << 8 & 0xFF00));
-
-            return intRst;
+            return ((ch1 & 0xFF) | (ch0 << 8 & 0xFF00));
         }
 
         private void splitData(byte[] dataA, byte[] buff1, byte[] buff2)

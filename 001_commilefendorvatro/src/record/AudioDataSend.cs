@@ -137,8 +137,7 @@ namespace com.milefen.dorvatro.record
                 // Expects the aue value to hold the sample rate after the first '-'; a value
                 // without it throws here and the encode returns null.
                 int sampleRate = int.Parse(aueParts[1]);
-                byte[] speexData = SpeexTool.encode(data, sampleRate, 1);
-                return speexData;
+                return SpeexTool.encode(data, sampleRate, 1);
             }
             catch (Exception e)
             {

@@ -41,9 +41,7 @@ namespace com.milefen.dorvatro.record
                 // decoded along with the text.
                 byte[] bData = new byte[4000 * 4];
                 LorriroRecordDll.getDeviceList(bData, bData.Length);
-                string result = System.Text.Encoding.Default.GetString(bData);
-
-                return result;
+                return System.Text.Encoding.Default.GetString(bData);
             }
             catch (Exception ex)
             {
@@ -132,11 +130,10 @@ namespace com.milefen.dorvatro.record
             }
             try
             {
-                int index = nIndex;
                 // nIndex picks the slot in mAudioEvents, which start sized to the channel count;
                 // an index outside that range throws and is logged below, so the buffer is
                 // dropped.
-                AudioEventArgs ae = mAudioEvents[index];
+                AudioEventArgs ae = mAudioEvents[nIndex];
                 // The per-channel buffer is reused and only reallocated when the native block size
                 // changes, so listeners get the same array each call and must copy it if they keep
                 // it.
@@ -178,7 +175,7 @@ namespace com.milefen.dorvatro.record
         public void Dispose()
         {
             mIsRecording = false;
-            int ret = LorriroRecordDll.stopMultiRecord();
+            LorriroRecordDll.stopMultiRecord();
         }
     }
 }

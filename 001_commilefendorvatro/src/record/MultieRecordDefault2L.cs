@@ -24,8 +24,7 @@ namespace com.milefen.dorvatro.record
             {
                 mAudioBuff[m] = new AudioBufferDefault2L();
             }
-            int ret= mDoubleChannelRecord.start(mSettings.mConfig.cur_device.sample_rate, mSettings.mDeviceIndexs[0]);
-            return ret;
+            return mDoubleChannelRecord.start(mSettings.mConfig.cur_device.sample_rate, mSettings.mDeviceIndexs[0]);
         }
         private void OnDataAvailable(object sender, WaveInEventArgs e)
         {

@@ -163,8 +163,7 @@ namespace com.milefen.dorvatro.record
         {
             var request = new RestRequest(sGetGain);
             var response = restClient.Execute(request);
-            var content = response.Content;  // raw content as string
-            return content;
+            return response.Content;
         }
 
         /// <summary>

@@ -174,7 +174,6 @@ namespace com.milefen.dorvatro.record
 
         void asioOut_AudioAvailable(object sender, AsioAudioAvailableEventArgs e)
         {
-            int availableSamples = e.InputBuffers.Length;
             this.inputSamples = e.GetAsInterleavedShortSamples();
             //短转bytes
             inputBuffer = shortsTobytes(inputSamples);

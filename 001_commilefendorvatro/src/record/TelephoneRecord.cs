@@ -193,7 +193,7 @@ namespace com.milefen.dorvatro.record
                     Buffer.BlockCopy(mBuff.wavBuff, i * MIX_FRAME_SIZE, mBuff.mixBuffer, 0, mBuff.mixBuffer.Length);
                     // The return value is ignored, and the left and right output is appended
                     // whether or not the mix succeeded.
-                    int iret = mMix.mixTele(mBuff.mixBuffer, mBuff.mixBuffer.Length, mBuff.oneLeft, mBuff.oneRight);
+                    mMix.mixTele(mBuff.mixBuffer, mBuff.mixBuffer.Length, mBuff.oneLeft, mBuff.oneRight);
 
                     Buffer.BlockCopy(mBuff.oneLeft, 0, mBuff.leftBuff, mBuff.leftLen, mBuff.oneLeft.Length);
                     mBuff.leftLen += mBuff.oneLeft.Length;

@@ -47,8 +47,7 @@ namespace com.milefen.dorvatro.record
             MainForm.nMicid = nMic;
             MainForm.Micids = micids;
 
-            string times = getTimeString(timeLen);
-            MainForm.mTime = times;
+            MainForm.mTime = getTimeString(timeLen);
         }
 
 

@@ -43,8 +43,7 @@ namespace com.milefen.dorvatro.util
                 for (int j = 0; j < shortcount; j++)
                 {
                     // Little-endian pair to signed sample, e.g. bytes 0x00 0x80 give -32768.
-                    short shortTemp = (short)(((buffers[i][j * 2]) & 0xff) | (((buffers[i][j * 2 + 1]) & 0xff) << 8));
-                    shortbuffers[i][j] = shortTemp;
+                    shortbuffers[i][j] = (short)(((buffers[i][j * 2]) & 0xff) | (((buffers[i][j * 2 + 1]) & 0xff) << 8));
                 }
             }
 

@@ -184,8 +184,7 @@ namespace com.milefen.dorvatro.util
                 {
                     // SendTo on a connected stream socket still sends to its peer; the endpoint
                     // argument does not matter.
-                    int a = _client.SendTo(data, _client.RemoteEndPoint);
-                    return a;
+                    return _client.SendTo(data, _client.RemoteEndPoint);
                 }
                 return 0;
             }

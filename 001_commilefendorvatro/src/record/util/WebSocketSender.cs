@@ -61,14 +61,12 @@ namespace com.milefen.dorvatro.record.util
         {
             // Returns whatever the client's send returns; no check on the connection is made
             // first.
-            int ret = client.send(data);
-            return ret;
+            return client.send(data);
         }
 
         public int send(string text)
         {
-            int ret = client.send(text);
-            return ret;
+            return client.send(text);
         }
 
         public bool isConnected()
