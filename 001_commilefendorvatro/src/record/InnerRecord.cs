@@ -334,7 +334,7 @@ namespace com.milefen.dorvatro.record
                         reqUrl += "?";
                     }
 
-                    string parm = string.Format("action={0}&code={1}&desc={2}", "deviceChange", 100005, ErrorCode.播放设备发生变化);
+                    string parm = string.Format("action={0}&code={1}&desc={2}", "deviceChange", (int)ErrorCode.播放设备发生变化, ErrorCode.播放设备发生变化);
 
                     reqUrl += parm;
 

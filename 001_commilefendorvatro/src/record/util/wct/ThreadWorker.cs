@@ -1,4 +1,5 @@
 using com.milefen.dorvatro.util;
+using com.milefen.dorvatro.wctEngine;
 using System;
 using System.Collections.Generic;
 
@@ -69,15 +70,15 @@ namespace com.milefen.dorvatro.record.util.wct
                 ret = mWctWorker.audioDataRead(mInstance, ref nMicId, ref outdata, ref nOutLen, ref outdataPre, ref nOutLenPre, ref ct_status, ref timeStart);
                 switch (ct_status)
                 {
-                    case 0:
+                    case CT_STATUS.CT_OUT_NONE:
                         bBreak = true;
                         break;
-                    case 1:
-                    case 2:
-                    case 3:
+                    case CT_STATUS.CT_OUT_BEGIN:
+                    case CT_STATUS.CT_OUT_CONTINUE:
+                    case CT_STATUS.CT_OUT_END:
                         handleReadData(nMicId, outdata, nOutLen, outdataPre, nOutLenPre, ct_status, timeStart);
                         break;
-                    case 4:
+                    case CT_STATUS.CT_OUT_FINISH:
                         bBreak = true;
                         break;
                     default:
