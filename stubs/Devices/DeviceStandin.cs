@@ -71,7 +71,7 @@ namespace com.milefen.dorvatro.stubs
             return opts.TryGetValue(name, out value) ? value : def;
         }
 
-        private static int Port(string name, int def)
+        private static int IntOpt(string name, int def)
         {
             return int.Parse(Opt(name, def.ToString()));
         }
@@ -187,7 +187,7 @@ namespace com.milefen.dorvatro.stubs
 
         private static void Tendzone()
         {
-            int port = Port("port", 9300), hosts = Port("hosts", 1);
+            int port = IntOpt("port", 9300), hosts = IntOpt("hosts", 1);
             var udp = new UdpClient(new IPEndPoint(Local, 0));
             Log("ready");
             Pace(4, () => true, n =>
@@ -211,9 +211,9 @@ namespace com.milefen.dorvatro.stubs
         private static void CreatorNew()
         {
             rate = 48000;
-            int channels = Port("channels", 4);
+            int channels = IntOpt("channels", 4);
             bool open = false;
-            var listener = new TcpListener(Local, Port("port", 10166));
+            var listener = new TcpListener(Local, IntOpt("port", 10166));
             listener.Start();
             Background(() =>
             {
@@ -257,7 +257,7 @@ namespace com.milefen.dorvatro.stubs
 
         private static void Qituo2()
         {
-            int port = Port("port", 9400);
+            int port = IntOpt("port", 9400);
             NetworkStream stream = null;
             bool streaming = false;
             Background(() =>
@@ -321,8 +321,8 @@ namespace com.milefen.dorvatro.stubs
 
         private static void Milefen()
         {
-            int port = Port("port", 9500), hosts = Port("hosts", 1);
-            int[] gains = Enumerable.Repeat(Port("gain", 30), 12).ToArray();
+            int port = IntOpt("port", 9500), hosts = IntOpt("hosts", 1);
+            int[] gains = Enumerable.Repeat(IntOpt("gain", 30), 12).ToArray();
             Func<string, string> setGains = text =>
             {
                 int[] values;
@@ -331,7 +331,7 @@ namespace com.milefen.dorvatro.stubs
                 gains = values;
                 return string.Join(",", gains);
             };
-            var http = Http(Port("http-port", 9998));
+            var http = Http(IntOpt("http-port", 9998));
             Background(() =>
             {
                 while (true)
@@ -346,7 +346,7 @@ namespace com.milefen.dorvatro.stubs
             });
             if (opts.ContainsKey("gain-udp"))
             {
-                var gainUdp = new UdpClient(new IPEndPoint(Local, Port("gain-udp", 11111)));
+                var gainUdp = new UdpClient(new IPEndPoint(Local, IntOpt("gain-udp", 11111)));
                 Background(() =>
                 {
                     while (true)
@@ -378,8 +378,8 @@ namespace com.milefen.dorvatro.stubs
 
         private static void Taiden()
         {
-            int replyPort = Port("reply-port", 9600);
-            var udp = new UdpClient(new IPEndPoint(Local, Port("port", 8300)));
+            int replyPort = IntOpt("reply-port", 9600);
+            var udp = new UdpClient(new IPEndPoint(Local, IntOpt("port", 8300)));
             Log("ready");
             while (true)
             {
@@ -399,7 +399,7 @@ namespace com.milefen.dorvatro.stubs
 
         private static void BoschDcn(int at, int width)
         {
-            var listener = new TcpListener(Local, Port("port", 9451));
+            var listener = new TcpListener(Local, IntOpt("port", 9451));
             listener.Start();
             Log("ready");
             while (true)
@@ -449,7 +449,7 @@ namespace com.milefen.dorvatro.stubs
             string user = Opt("user", "admin"), password = Opt("password", "admin");
             var sids = new HashSet<string>();
             var json = new JavaScriptSerializer();
-            var http = Http(Port("port", 9700));
+            var http = Http(IntOpt("port", 9700));
             Log("ready");
             while (true)
             {
