@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Dorvatro.Tests
 {
-    /// <summary>The capture program's start, stream, save, commands and end (issue 2), run as the service runs it.</summary>
+    /// <summary>The capture program's start, stream, save, commands and end, run as the service runs it.</summary>
     public class CaptureProgramTests
     {
         private static Dictionary<string, string> Input(string pcm, bool once = false)

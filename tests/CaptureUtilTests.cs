@@ -23,7 +23,7 @@ namespace Dorvatro.Tests
     /// <summary>The capture program's buffer, socket and string helpers, called directly.</summary>
     public class CaptureUtilTests
     {
-        private static readonly Assembly Capture = typeof(BufferManager).Assembly;
+        private static readonly Assembly CaptureAssembly = typeof(BufferManager).Assembly;
 
         private static int BusyPoolThreads()
         {
@@ -67,7 +67,7 @@ namespace Dorvatro.Tests
             try
             {
                 Environment.CurrentDirectory = dir;
-                var stream = (IDisposable)Activator.CreateInstance(Capture.GetType("com.milefen.dorvatro.util.WavStream"), "bare.pcm", false);
+                var stream = (IDisposable)Activator.CreateInstance(CaptureAssembly.GetType("com.milefen.dorvatro.util.WavStream"), "bare.pcm", false);
                 stream.Dispose();
                 Assert.True(File.Exists(Path.Combine(dir, "bare.pcm")));
             }
@@ -170,7 +170,7 @@ namespace Dorvatro.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Type type = Capture.GetType("com.milefen.dorvatro.record.util.net.TCP.TcpReceiver");
+            Type type = CaptureAssembly.GetType("com.milefen.dorvatro.record.util.net.TCP.TcpReceiver");
             var got = new ConcurrentQueue<byte[]>();
             try
             {

@@ -15,7 +15,7 @@ using MultieRecordTaidenDante = record::com.milefen.dorvatro.record.MultieRecord
 
 namespace Dorvatro.Tests
 {
-    /// <summary>The conference-device paths of the capture program (issue 5), run as the service runs it, against stubs/Devices.</summary>
+    /// <summary>The conference-device paths of the capture program, run as the service runs it, against stubs/Devices.</summary>
     public class ConferenceDeviceTests
     {
         /// <summary>The device stand-in as a process; Lines is what it printed (what it received and answered).</summary>

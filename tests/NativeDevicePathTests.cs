@@ -18,7 +18,7 @@ using ISingleRecordControl = record::com.milefen.dorvatro.record.ISingleRecordCo
 namespace Dorvatro.Tests
 {
     /// <summary>
-    /// The device paths of the capture program that run on the native stand-ins (issue 4): capture ->
+    /// The device paths of the capture program that run on the native stand-ins: capture ->
     /// record control -> AudioDataSend -> data receiver, the program run as the service runs it.
     /// </summary>
     public class NativeDevicePathTests
