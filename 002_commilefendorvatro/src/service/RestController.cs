@@ -46,9 +46,9 @@ namespace com.milefen.dorvatro.service
                 var clientEndpoint = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
                 string source = clientEndpoint.Address;
 
-                StreamReader x = new StreamReader(stream);
-                string content = x.ReadToEnd();
-                x.Dispose();
+                StreamReader reader = new StreamReader(stream);
+                string content = reader.ReadToEnd();
+                reader.Dispose();
 
                 ret = mActiveHander.onPostAction(content);
 
@@ -112,9 +112,9 @@ namespace com.milefen.dorvatro.service
                 var clientEndpoint = OperationContext.Current.IncomingMessageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
                 string source = clientEndpoint.Address;
 
-                StreamReader x = new StreamReader(stream);
-                content = x.ReadToEnd();
-                x.Dispose();
+                StreamReader reader = new StreamReader(stream);
+                content = reader.ReadToEnd();
+                reader.Dispose();
 
                 LogUtil.Debug("request api: deviceManager/start");
                 result = mActiveHander.StartRecord(content);

@@ -33,8 +33,8 @@ namespace com.milefen.dorvatro.util
 
             // websocket-sharp creates one Listener per session and calls this initializer on each,
             // so every new session gets its handler attached.
-            Action<Listener> handleWindowsMessage = ShowWindowsMessage;
-            wssv.AddWebSocketService<Listener>(ApiPath.API_PATH_ROOT, handleWindowsMessage);
+            Action<Listener> attachMessageHandler = AttachMessageHandler;
+            wssv.AddWebSocketService<Listener>(ApiPath.API_PATH_ROOT, attachMessageHandler);
         }
 
         public void Start()
@@ -58,7 +58,7 @@ namespace com.milefen.dorvatro.util
             }
         }
 
-        void ShowWindowsMessage(Listener listener)
+        void AttachMessageHandler(Listener listener)
         {
             listener.onMessage += new EventHandler<MessageEventArgs>(listener_onMessage);
         }

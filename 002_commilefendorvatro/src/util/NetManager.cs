@@ -33,9 +33,9 @@ namespace com.milefen.dorvatro.util
         public static bool isNetConnected()
         {
             // Receives the connection flags; only the boolean result is used.
-            int i = 0;
+            int flags = 0;
  
-            bool conn = InternetGetConnectedState(ref i, 0);
+            bool conn = InternetGetConnectedState(ref flags, 0);
             if (!conn)
             {
                 return false;
@@ -53,11 +53,11 @@ namespace com.milefen.dorvatro.util
             string ip = string.Empty;
             try
             {
-                foreach (IPAddress _IPAddress in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
+                foreach (IPAddress address in Dns.GetHostEntry(Dns.GetHostName()).AddressList)
                 {
-                    if (_IPAddress.AddressFamily.Equals(AddressFamily.InterNetwork))
+                    if (address.AddressFamily.Equals(AddressFamily.InterNetwork))
                     {
-                        ip = _IPAddress.ToString();
+                        ip = address.ToString();
                         break;
                     }
                 }

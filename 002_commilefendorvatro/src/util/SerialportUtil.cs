@@ -252,8 +252,8 @@ namespace com.milefen.dorvatro.util
                         // Example: length 8 with 20 bytes buffered queues two frames, moves the
                         // remaining 4 bytes to the front of a new buffer, and the loop ends
                         // because 4 < 8.
-                        int npNumer = comDataBuffLength / mContext.length;
-                        for (int i = 0; i < npNumer; i++)
+                        int frameCount = comDataBuffLength / mContext.length;
+                        for (int i = 0; i < frameCount; i++)
                         {
                             byte[] b = new Byte[mContext.length];
                             Array.Copy(comDataBuff, i * mContext.length, b, 0, mContext.length);
@@ -261,10 +261,10 @@ namespace com.milefen.dorvatro.util
                             LogUtil.Debug("type:begin,read buff=" + byteToIntString(b, mContext.length));
                             comDataBuffLength = comDataBuffLength - mContext.length;
                         }
-                        byte[] originalbufferTemp = new Byte[comDataBuffLength];
-                        Array.Copy(comDataBuff, npNumer * mContext.length, originalbufferTemp, 0, comDataBuffLength);
+                        byte[] leftover = new Byte[comDataBuffLength];
+                        Array.Copy(comDataBuff, frameCount * mContext.length, leftover, 0, comDataBuffLength);
                         comDataBuff = new byte[MAX_BUFF_LEN];
-                        Array.Copy(originalbufferTemp, 0, comDataBuff, 0, comDataBuffLength);
+                        Array.Copy(leftover, 0, comDataBuff, 0, comDataBuffLength);
                     }
 
                 }
@@ -284,19 +284,19 @@ namespace com.milefen.dorvatro.util
             {
                 try
                 {
-                    byte[] decisionBuffer;
-                    if (_comReadBufferQueue != null && _comReadBufferQueue.TryDequeue(out decisionBuffer))
+                    byte[] block;
+                    if (_comReadBufferQueue != null && _comReadBufferQueue.TryDequeue(out block))
                     {
                         // In fixed-length mode each queued block is already one whole frame.
                         if(null == mContext.end || 0 == mContext.end.Length)
                         {
-                            Array.Copy(decisionBuffer, mReadBuff, decisionBuffer.Length);
-                            mReadPos = decisionBuffer.Length;
+                            Array.Copy(block, mReadBuff, block.Length);
+                            mReadPos = block.Length;
                             sendBuffer();
                             LogUtil.Debug("read without endFlag buff=" + byteToIntString(mReadBuff, mReadPos) + ",sn=" + mContext.sn + " txt=" + mContext.text);
                         }else
                         {
-                            for (int i = 0; i < decisionBuffer.Length; i++)
+                            for (int i = 0; i < block.Length; i++)
                             {
                                 // After 1024 bytes without a delimiter the position wraps to 0,
                                 // and the partial frame is overwritten.
@@ -307,7 +307,7 @@ namespace com.milefen.dorvatro.util
                                 // 结尾为结束标志的情况，检测到结束字符再送出结果
                                 if (_endByteInt >= 0)
                                 {
-                                    mReadBuff[mReadPos++] = decisionBuffer[i];
+                                    mReadBuff[mReadPos++] = block[i];
                                     if (Convert.ToInt32(mReadBuff[mReadPos-1]) == _endByteInt)
                                     {
                                         // A frame must hold at least index + length bytes, e.g.
@@ -326,11 +326,11 @@ namespace com.milefen.dorvatro.util
                                     // Start-byte mode: the start byte restarts the frame. After
                                     // index + length bytes the frame is sent only if it began with
                                     // the start byte, otherwise it is dropped.
-                                    if(Convert.ToInt32(decisionBuffer[i]) == 0-_endByteInt)
+                                    if(Convert.ToInt32(block[i]) == 0-_endByteInt)
                                     {
                                         mReadPos = 0;
                                     }
-                                    mReadBuff[mReadPos] = decisionBuffer[i];
+                                    mReadBuff[mReadPos] = block[i];
                                     mReadPos++;
                                     // 检查到开头
                                     if (mReadPos >= (_micIdIndex + _micIdLength))
