@@ -177,7 +177,6 @@ namespace com.milefen.dorvatro.util
             try
             {
                 CaptureDevicesCollection list = new CaptureDevicesCollection();
-                Guid gd = Guid.Empty;
                 List<string> res = new List<string>();
                 for (int i = 0; i < list.Count; i++)
                 {
