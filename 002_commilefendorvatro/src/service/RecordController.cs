@@ -850,7 +850,6 @@ namespace com.milefen.dorvatro.service
 
         public GetRecordDeviceResult getDevices3()
         {
-            Guid everything = Guid.Empty;
             GetRecordDeviceResult res = new GetRecordDeviceResult();
             try
             {
