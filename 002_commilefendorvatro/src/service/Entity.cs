@@ -319,7 +319,7 @@ namespace com.milefen.dorvatro.service
             {
                 return 0;
             }
-            return 100001;
+            return (int)ErrorCode.录音开始异常;
         }
         public int stop()
         {

@@ -131,7 +131,7 @@ namespace com.milefen.dorvatro.service
                 ActionItem actionItem = serializer.Deserialize<ActionItem>(content);
                 if (actionItem == null)
                 {
-                    ret.code = 100007;
+                    ret.code = (int)ErrorCode.参数解析失败;
                     ret.desc = ErrorCode.参数解析失败.ToString();
                     return ret;
                 }
@@ -165,14 +165,14 @@ namespace com.milefen.dorvatro.service
                     case "startSyn":
                         if (String.IsNullOrEmpty(actionItem.content))
                         {
-                            ret.code = 100006;
+                            ret.code = (int)ErrorCode.开启录音参数中content为null;
                             ret.desc = ErrorCode.开启录音参数中content为null.ToString();
                             return ret;
                         }
                         startEvent = serializer.Deserialize<StartEvent>(actionItem.content);
                         if (startEvent == null|| String.IsNullOrEmpty(startEvent.param))
                         {
-                            ret.code = 100007;
+                            ret.code = (int)ErrorCode.参数解析失败;
                             ret.desc = ErrorCode.参数解析失败.ToString();
                             return ret;
                         }
@@ -186,7 +186,7 @@ namespace com.milefen.dorvatro.service
                         String deviceId = recordParam.device_id;
                         if (String.IsNullOrEmpty(deviceId))
                         {
-                            ret.code = 100008;
+                            ret.code = (int)ErrorCode.开启录音参中deviceId为null;
                             ret.desc = ErrorCode.开启录音参中deviceId为null.ToString();
                             return ret;
                         }
@@ -195,7 +195,7 @@ namespace com.milefen.dorvatro.service
                         String newWsUrl = startEvent.url;
                         if (!mSettings.mConfig.close_whitelist && !urlFilter(newWsUrl))
                         {
-                            ret.code = 100010;
+                            ret.code = (int)ErrorCode.传入的url不合规不在限定范围内;
                             ret.desc = ErrorCode.传入的url不合规不在限定范围内.ToString();
                             return ret;
                         }
@@ -220,7 +220,7 @@ namespace com.milefen.dorvatro.service
                                     {
                                         if (onlineClientMap.Count > 1)
                                         {
-                                            ret.code = 100012;
+                                            ret.code = (int)ErrorCode.录音服务已被占用;
                                             ret.desc = ErrorCode.录音服务已被占用.ToString();
                                             return ret;
                                         }
@@ -241,7 +241,7 @@ namespace com.milefen.dorvatro.service
                                     sendToUdp("127.0.0.1", mSettings.mConfig.port - 1, addEvent.toJSONString());
                                     return ret;
                                 }
-                                ret.code = 100012;
+                                ret.code = (int)ErrorCode.录音服务已被占用;
                                 ret.desc = ErrorCode.录音服务已被占用.ToString();
                                 return ret;
                             }
@@ -270,7 +270,7 @@ namespace com.milefen.dorvatro.service
                         }
                         else
                         {
-                            ret.code = 100007;
+                            ret.code = (int)ErrorCode.参数解析失败;
                             ret.desc = ErrorCode.参数解析失败.ToString();
                             actionItem.content = ret.toJSONString();
                         }
@@ -609,13 +609,13 @@ namespace com.milefen.dorvatro.service
                 }
                 else
                 {
-                    ret = new ActionResult(100007, "not find this config !");
+                    ret = new ActionResult((int)ErrorCode.参数解析失败, "not find this config !");
                 }
                 
             }
             catch (Exception e)
             {
-                ret = new ActionResult(100007, e.Message);
+                ret = new ActionResult((int)ErrorCode.参数解析失败, e.Message);
             }
            return ret;
         }
@@ -894,7 +894,7 @@ namespace com.milefen.dorvatro.service
                 {
                     if (onMilefenSetVolume(rp.device_volume) < 0)
                     {
-                        ret.code = 100013;
+                        ret.code = (int)ErrorCode.音量设置失败;
                         ret.desc = ErrorCode.音量设置失败.ToString();
                     }
 
@@ -928,7 +928,7 @@ namespace com.milefen.dorvatro.service
                     int res = onMilefenGetVolume();
                     if (res < 0)
                     {
-                        ret.code = 100013;
+                        ret.code = (int)ErrorCode.音量设置失败;
                         ret.desc = ErrorCode.音量设置失败.ToString();
                     }
                     else
