@@ -328,7 +328,7 @@ namespace Dorvatro.Tests
         }
     }
 
-    /// <summary>The recording service (issue 3): its start and stop, its HTTP/WebSocket/UDP APIs and the capture it runs.</summary>
+    /// <summary>The recording service: its start and stop, its HTTP/WebSocket/UDP APIs and the capture it runs.</summary>
     public class ServiceTests : IClassFixture<ServiceFixture>
     {
         private readonly ServiceFixture fx;
@@ -354,7 +354,6 @@ namespace Dorvatro.Tests
             return new JavaScriptSerializer().Serialize(new { url, aue = "pcm", clientTag = "tag1", param = "{\"device_id\":\"" + deviceId + "\"}" });
         }
 
-        // job 1
         [Fact]
         public void StartOpensHttpUdpAndWebSocketAndTermClosesThem()
         {
@@ -372,7 +371,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 2, job 17 (HID status from the HidLibrary stand-in's device)
+        // HID status from the HidLibrary stand-in's device
         [Fact]
         public void QueryStateGivesStatusConfigAddressVersionsAndDeviceStatus()
         {
@@ -396,7 +395,6 @@ namespace Dorvatro.Tests
             Assert.Equal("connected 0102", Content(action)["hid_status"]);
         }
 
-        // job 3
         [Fact]
         public void EnableTranslatesDeviceNamesOnlyForALanguageOfTheFile()
         {
@@ -411,7 +409,6 @@ namespace Dorvatro.Tests
             Assert.Equal(fx.Dir.Config.all_devices.Select(d => d.device_name), Names(Service.Parse(Svc.Get("/enable"))["Configs"], "device_name"));
         }
 
-        // job 4
         [Fact]
         public void DevicesListTheWaveInCardsAndGetDevicesSkipsThePrimaryDriver()
         {
@@ -422,7 +419,6 @@ namespace Dorvatro.Tests
             Assert.Equal(new object[] { 0, 1 }, ((System.Collections.ArrayList)directSound).Cast<Dictionary<string, object>>().Select(d => d["device_index"]));
         }
 
-        // job 5
         [Fact]
         public void LogReturnsTheServiceLog()
         {
@@ -431,7 +427,7 @@ namespace Dorvatro.Tests
             Assert.Contains("RestController http://localhost:" + fx.Dir.Port + " open ok", log);
         }
 
-        // job 6 (and closelight leaving for the capture program's port)
+        // also closelight leaving for the capture program's port
         [Fact]
         public void PostWebSocketAndUdpAllDispatchActions()
         {
@@ -447,7 +443,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 6: what cannot be read
+        // what cannot be read
         [Fact]
         public void UnreadableActionsAreRefused()
         {
@@ -459,7 +455,7 @@ namespace Dorvatro.Tests
             Assert.Equal(100007, Svc.Api("start", "{\"url\":\"ws://127.0.0.1:1/rec\"}")["code"]);
         }
 
-        // job 7: the licence gate
+        // the licence gate
         [Fact]
         public void StartWithoutALicenceIsRefused()
         {
@@ -471,7 +467,6 @@ namespace Dorvatro.Tests
             Assert.Equal("idle", Svc.Status());
         }
 
-        // job 10
         [Fact]
         public void AuthIsRefusedByTheLicenceServer()
         {
@@ -481,7 +476,7 @@ namespace Dorvatro.Tests
             Assert.Equal(-9999, Svc.Api("start", StartContent("ws://127.0.0.1:1/rec"))["code"]);
         }
 
-        // job 11: the milefen device stand-in answers the gain port as the capture program's milefen listener does
+        // the milefen device stand-in answers the gain port as the capture program's milefen listener does
         [Fact]
         public void VolumeOfDevice13GoesToTheMilefenGainPort()
         {
@@ -505,7 +500,6 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 12
         [Fact]
         public void WindowActionsRunSetWindowPosWithTheActionAndItsContent()
         {
@@ -515,7 +509,6 @@ namespace Dorvatro.Tests
             Assert.Equal(new[] { "setWindowNoTopMost dorvatro_audio_record", "setWindowTop dorvatro_audio_record", "setWindowTopMost dorvatro_audio_record" }, lines.OrderBy(l => l));
         }
 
-        // job 13
         [Fact]
         public void DeviceManagerRoutesGiveThisRecordersDevices()
         {
@@ -528,7 +521,6 @@ namespace Dorvatro.Tests
             Assert.Equal(new object[] { "default", "room-1", recorder["mac"] }, new[] { device["deviceId"], device["meetingRoom"], device["mac"] });
         }
 
-        // job 15
         [Fact]
         public void RegistersWithTheDeviceManagementServerThenReportsItsStatus()
         {
@@ -539,7 +531,6 @@ namespace Dorvatro.Tests
             Assert.Contains("注册成功", Svc.Log);
         }
 
-        // job 16
         [Fact]
         public void AutoClearDeletesOnlyFilesOlderThanSaveDate()
         {
@@ -547,7 +538,7 @@ namespace Dorvatro.Tests
             Assert.True(File.Exists(fx.NewFile));
         }
 
-        // job 17: the serial actions without a configured port
+        // the serial actions without a configured port
         [Fact]
         public void ComActionsWithoutAPortAnswerNotInitialised()
         {
@@ -555,7 +546,6 @@ namespace Dorvatro.Tests
             Assert.Equal(50001, Svc.Api("com_read")["code"]);
         }
 
-        // job 14
         [Fact]
         public void CrossOriginServesTheRoutesWithCorsHeadersAndAnswersOptions()
         {
@@ -581,7 +571,6 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 7 behind the gate, job 8
         [Fact]
         public void StartBehindTheGateChecksTheUrlStartsTheCaptureAndStopEndsIt()
         {
@@ -616,7 +605,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 8: the watchdog
+        // the watchdog
         [Fact]
         public void WatchdogRestartsOnlyACaptureThatDiedWhileRecording()
         {
@@ -636,7 +625,6 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 9
         [Fact]
         public void CaptureReportsMoveTheStatus()
         {
@@ -669,7 +657,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 7: a capture that reports a failed start ends the wait with its code
+        // a capture that reports a failed start ends the wait with its code
         [Fact]
         public void AFailedCaptureStartEndsTheWaitWithItsCode()
         {
@@ -692,7 +680,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 12: closelight reaches the capture program (the cue light of the microphone array)
+        // closelight reaches the capture program (the cue light of the microphone array)
         [Fact]
         public void CloselightTurnsOffTheCueLightOfTheCapture()
         {
@@ -711,7 +699,7 @@ namespace Dorvatro.Tests
             }
         }
 
-        // job 10: the 30-minute re-check asks the host of the last answered auth
+        // the 30-minute re-check asks the host of the last answered auth
         [Fact]
         public void LicenceRecheckUsesTheStoredHost()
         {
