@@ -153,7 +153,8 @@ namespace Dorvatro.Tests
             {
                 a.GetStream().Write(Encoding.UTF8.GetBytes("a" + text), 0, 3);
                 b.GetStream().Write(Encoding.UTF8.GetBytes("b" + text), 0, 3);
-                Thread.Sleep(300);
+                // b's accept waits for a pool thread, so both reads are awaited before the next write
+                Harness.WaitFor(() => got.Count(x => x.EndsWith(text)), n => n >= 2, 5);
             }
             string[] expected = { a.Client.LocalEndPoint + "=aab", a.Client.LocalEndPoint + "=acd", b.Client.LocalEndPoint + "=bab", b.Client.LocalEndPoint + "=bcd" };
             a.Close();
